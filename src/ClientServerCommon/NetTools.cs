@@ -82,8 +82,8 @@ namespace ClientServerCommon
 
 
         /// <summary>
-        /// Writes the per-message records back to back with no outer length prefix; pair it with
-        /// deserializeNetMessagesFromBytes only if that reads the same layout.
+        /// Writes the per-message records (getBytes) back to back with no outer length prefix;
+        /// deserializeNetMessagesFromBytes reads the same layout.
         /// </summary>
         public static byte[] serializeNetMessagesToBytes(List<NetMessage> allNetMessages, ProbuffRegister probuffRegister)
         {
@@ -112,9 +112,9 @@ namespace ClientServerCommon
         }
 
         /// <summary>
-        /// Reads records of a 2-byte id, 4-byte length and content. Any error is printed and the
-        /// messages decoded so far are returned, so a bad packet gives a partial list, not an
-        /// exception.
+        /// Reads the records serializeNetMessagesToBytes writes, each as GetNetMessage reads it. Any
+        /// error is printed and the messages decoded so far are returned, so a bad packet gives a
+        /// partial list, not an exception.
         /// </summary>
         public static List<NetMessage> deserializeNetMessagesFromBytes(byte[] allBytes, ProbuffRegister probuffRegister)
         {
@@ -125,27 +125,10 @@ namespace ClientServerCommon
                 MemoryStream memoryStream = new MemoryStream(allBytes);
                 memoryStream.Position = 0;
 
-                // Loops while at least one id plus length header (6 bytes) remains.
-                while (memoryStream.Length >= (memoryStream.Position + 2 + 4))
+                while (memoryStream.Position < memoryStream.Length)
                 {
-                    MessageType messageId = (MessageType) readShortFromMemoryStream(memoryStream);
-
-                    int contentLength = readIntFromMemoryStream(memoryStream);
-                    if (contentLength < 0 || contentLength > memoryStream.Length - memoryStream.Position)
-                    {
-                        throw new InvalidDataException("Invalid message content length " + contentLength);
-                    }
-
-                    byte[] messageContentBuf = new byte[contentLength];
-                    if (contentLength > 0)
-                    {
-                        memoryStream.Read(messageContentBuf, 0, contentLength);
-                    }
-
-                    IProbuffDeserializer probuffDeserializer = probuffRegister.getProbuffDeserializer(messageId);
-                    Object probuffObject = probuffDeserializer.deserialize(messageContentBuf);
-
-                    allNetMessages.Add(new NetMessage(messageId, probuffObject, 0));
+                    int messageContentLength;
+                    allNetMessages.Add(GetNetMessage(memoryStream, probuffRegister, out messageContentLength));
                 }
             }
             catch (Exception e)

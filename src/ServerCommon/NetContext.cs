@@ -1,5 +1,4 @@
 using ClientServerCommon;
-using MessagePackLib.MessagePack;
 using NetMessageCommon;
 using System;
 using System.Collections.Generic;

@@ -8,7 +8,6 @@ using System.IO;
 using LogUtil;
 using System.Runtime.InteropServices;
 using System.Threading;
-using Logic;
 using ClientServerCommon;
 using NetMessageCommon;
 using IOCP.Server;
@@ -245,7 +244,7 @@ namespace ServerCommon
             get { return m_sendMessageQ; }
         }
 
-        private NetMessageCommon.NetChannel m_netChannel = null;
+        private NetMessageCommon.NetChannel m_netChannel;
         public NetMessageCommon.NetChannel NetChannel
         {
             get { return m_netChannel; }

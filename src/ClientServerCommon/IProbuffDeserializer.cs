@@ -1,0 +1,9 @@
+using System;
+
+namespace ClientServerCommon
+{
+    public interface IProbuffDeserializer
+    {
+        Object deserialize(byte[] bytes);
+    }
+}

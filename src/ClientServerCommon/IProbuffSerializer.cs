@@ -1,0 +1,9 @@
+using System;
+
+namespace ClientServerCommon
+{
+    public interface IProbuffSerializer
+    {
+        byte[] serialize(Object message);
+    }
+}

@@ -1,0 +1,14 @@
+namespace ClientServerCommon
+{
+    /// <summary>
+    /// One value per XService.GetServiceType override.
+    /// </summary>
+    public enum XServiceType
+    {
+        SocketListenService,
+        SocketConnector,
+        SocketReceiver,
+        SocketSender,
+        SocketRelease,
+    }
+}
