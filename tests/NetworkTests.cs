@@ -1,0 +1,96 @@
+using System;
+using System.Linq;
+using System.Net.Sockets;
+using ClientServerCommon;
+using NetMessageCommon;
+using ServerCommon;
+using Xunit;
+
+public class NetworkTests
+{
+    private static TestRouter Router(string content)
+    {
+        return new TestRouter() { userName = "test", userId = 1, testContent = content };
+    }
+
+    private static int[] Serials(System.Collections.Generic.List<NetMessage> received, MessageType type)
+    {
+        return received.Where(m => m.MessageId == type).Select(m => m.SerialNumber).ToArray();
+    }
+
+    [Theory]
+    [InlineData(SocketModuleType.AsyncEvent)]
+    [InlineData(SocketModuleType.AsyncSocket)]
+    public void ClientAuthenticatesAndMessagesGoBothWaysInSerialOrder(SocketModuleType socketModuleType)
+    {
+        SocketModuleType saved = SocketConstant.SocketModuleType;
+        SocketConstant.SocketModuleType = socketModuleType;
+        try
+        {
+            using (Loopback loopback = new Loopback())
+            {
+                loopback.Connect();
+                Assert.True(loopback.Pump(() => loopback.ClientReceived.Any(m => m.MessageId == MessageType.REGISTER_PROXY_SERVER_CLIENT_CALL_BACK)));
+                Assert.Equal(NetContextStatus.Authed, loopback.ClientContext.NetContextStatus);
+                Assert.Equal(new[] { false }, loopback.ServerBinds);
+
+                loopback.ClientContext.sendMessage(Router("one"));
+                loopback.ClientContext.sendMessage(Router("two"));
+                Assert.True(loopback.Pump(() => loopback.ServerReceived.Count(m => m.MessageId == MessageType.TEST_ROUTER) == 2));
+                loopback.ServerContext.sendMessage(Router("answer"));
+                Assert.True(loopback.Pump(() => loopback.ClientReceived.Any(m => m.MessageId == MessageType.TEST_ROUTER)));
+
+                Assert.Equal(new[] { 1, 2 }, Serials(loopback.ServerReceived, MessageType.TEST_ROUTER));
+                Assert.Equal(new[] { "one", "two" }, loopback.ServerReceived.Where(m => m.MessageId == MessageType.TEST_ROUTER).Select(m => ((TestRouter)m.ProbuffObject).testContent));
+                Assert.Equal(new[] { 1 }, Serials(loopback.ClientReceived, MessageType.REGISTER_PROXY_SERVER_CLIENT_CALL_BACK));
+                Assert.Equal(new[] { 2 }, Serials(loopback.ClientReceived, MessageType.TEST_ROUTER));
+            }
+        }
+        finally
+        {
+            SocketConstant.SocketModuleType = saved;
+        }
+    }
+
+    [Fact]
+    public void ReconnectRebindsTheOldContextsAndDeliversWhatWasSentWhileDown()
+    {
+        using (Loopback loopback = new Loopback())
+        {
+            loopback.Connect();
+            Assert.True(loopback.Pump(() => loopback.ClientReceived.Any(m => m.MessageId == MessageType.REGISTER_PROXY_SERVER_CLIENT_CALL_BACK)));
+            NetContext clientContext = loopback.ClientContext;
+            NetContext serverContext = loopback.ServerContext;
+            clientContext.sendMessage(Router("before"));
+            Assert.True(loopback.Pump(() => loopback.ServerReceived.Any(m => m.MessageId == MessageType.TEST_ROUTER)));
+
+            loopback.Client.CloseSocket(Loopback.Mark);
+            Assert.True(loopback.Pump(() => clientContext.IsSocketInfoDisconnected()));
+            clientContext.sendMessage(Router("while down"));
+            Assert.True(loopback.Pump(() => loopback.ServerReceived.Count(m => m.MessageId == MessageType.TEST_ROUTER) == 2));
+            // A message delivered twice would arrive within this pause.
+            loopback.Pump(() => false, 0.3);
+
+            Assert.Equal(new[] { false, true }, loopback.ServerBinds);
+            Assert.Same(clientContext, loopback.ClientContext);
+            Assert.Same(serverContext, loopback.ServerContext);
+            Assert.Equal(NetContextStatus.Authed, clientContext.NetContextStatus);
+            Assert.False(clientContext.IsSocketInfoDisconnected());
+            Assert.Equal(new[] { 1, 2 }, Serials(loopback.ServerReceived, MessageType.TEST_ROUTER));
+            Assert.Equal(new[] { "before", "while down" }, loopback.ServerReceived.Where(m => m.MessageId == MessageType.TEST_ROUTER).Select(m => ((TestRouter)m.ProbuffObject).testContent));
+        }
+    }
+
+    [Fact]
+    public void ServerFailsAndReleasesAConnectionThatSendsNoHeartbeat()
+    {
+        using (Loopback loopback = new Loopback(0.2))
+        using (TcpClient silent = new TcpClient("127.0.0.1", loopback.Port))
+        {
+            Assert.True(loopback.Pump(() => loopback.Server.SocketInfoManager.ClientSocketList.Count == 1));
+            Assert.True(loopback.Pump(() => loopback.Server.SocketInfoManager.ClientSocketList.Count == 0));
+            silent.ReceiveTimeout = 5000;
+            Assert.Equal(0, silent.GetStream().Read(new byte[1], 0, 1));
+        }
+    }
+}
