@@ -27,4 +27,24 @@ public class MD5UtilTests
         Assert.Equal(list.Select(i => i.fileName + i.md5), loaded.Select(i => i.fileName + i.md5));
         Directory.Delete(dir, true);
     }
+
+    [Fact]
+    public void KnownStringGivesItsKnownHash()
+    {
+        Assert.Equal("9e107d9d372bb6826bd81d3542a419d6", MD5Util.GetMD5HashFromUTF8("The quick brown fox jumps over the lazy dog"));
+    }
+
+    [Fact]
+    public void Md5OfTheListSavedToXmlLoadsBack()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "gamenet-md5md5-" + Guid.NewGuid() + ".xml");
+
+        MD5Util.SaveMd5OfFileMD5InfoListToXmlFile(path, "client files", "0123abcd");
+        string desc, md5;
+        MD5Util.LoadMd5OfFileMD5InfoListFromXmlFile(path, out desc, out md5);
+
+        Assert.Equal("client files", desc);
+        Assert.Equal("0123abcd", md5);
+        File.Delete(path);
+    }
 }
