@@ -19,5 +19,13 @@ public class LogFileTests
         Assert.Contains("kept line", text);
         Assert.Contains("[WARNING]  a warning", text);
         Assert.DoesNotContain("below the level", text);
+
+        LogFile file = logger.LogHelper.LogFile;
+        Assert.False(file.IsNeedReset(TimeUtil.NowDateTime()));
+        Assert.True(file.IsNeedReset(TimeUtil.NowDateTime().AddDays(1)));
+        file.Reset();
+        Assert.False(file.IsNeedReset(TimeUtil.NowDateTime().AddDays(1)));
+        logger.Info("after reset");
+        Assert.Contains("after reset", File.ReadAllText(Path.Combine(basePath, "LogFileTest_" + TimeUtil.NowDateTime().ToString("yyyyMMdd") + ".log")));
     }
 }

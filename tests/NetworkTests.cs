@@ -55,6 +55,7 @@ public class NetworkTests
     [Fact]
     public void ReconnectRebindsTheOldContextsAndDeliversWhatWasSentWhileDown()
     {
+        const int rounds = 20;
         using (Loopback loopback = new Loopback())
         {
             loopback.Connect();
@@ -64,20 +65,25 @@ public class NetworkTests
             clientContext.sendMessage(Router("before"));
             Assert.True(loopback.Pump(() => loopback.ServerReceived.Any(m => m.MessageId == MessageType.TEST_ROUTER)));
 
-            loopback.Client.CloseSocket(Loopback.Mark);
-            Assert.True(loopback.Pump(() => clientContext.IsSocketInfoDisconnected()));
-            clientContext.sendMessage(Router("while down"));
-            Assert.True(loopback.Pump(() => loopback.ServerReceived.Count(m => m.MessageId == MessageType.TEST_ROUTER) == 2));
-            // A message delivered twice would arrive within this pause.
+            // Every round closes the link right after the last one was rebuilt, so each new link
+            // meets what the closed one left behind on both sides.
+            for (int round = 1; round <= rounds; round++)
+            {
+                loopback.Client.CloseSocket(Loopback.Mark);
+                Assert.True(loopback.Pump(() => clientContext.IsSocketInfoDisconnected()), "down in round " + round);
+                clientContext.sendMessage(Router("while down " + round));
+                Assert.True(loopback.Pump(() => loopback.ServerReceived.Count(m => m.MessageId == MessageType.TEST_ROUTER) == round + 1), "delivered in round " + round);
+            }
+            // A message delivered twice, or a link built twice, would show within this pause.
             loopback.Pump(() => false, 0.3);
 
-            Assert.Equal(new[] { false, true }, loopback.ServerBinds);
+            Assert.Equal(new[] { false }.Concat(Enumerable.Repeat(true, rounds)), loopback.ServerBinds);
             Assert.Same(clientContext, loopback.ClientContext);
             Assert.Same(serverContext, loopback.ServerContext);
             Assert.Equal(NetContextStatus.Authed, clientContext.NetContextStatus);
             Assert.False(clientContext.IsSocketInfoDisconnected());
-            Assert.Equal(new[] { 1, 2 }, Serials(loopback.ServerReceived, MessageType.TEST_ROUTER));
-            Assert.Equal(new[] { "before", "while down" }, loopback.ServerReceived.Where(m => m.MessageId == MessageType.TEST_ROUTER).Select(m => ((TestRouter)m.ProbuffObject).testContent));
+            Assert.Equal(Enumerable.Range(1, rounds + 1), Serials(loopback.ServerReceived, MessageType.TEST_ROUTER));
+            Assert.Equal(new[] { "before" }.Concat(Enumerable.Range(1, rounds).Select(r => "while down " + r)), loopback.ServerReceived.Where(m => m.MessageId == MessageType.TEST_ROUTER).Select(m => ((TestRouter)m.ProbuffObject).testContent));
         }
     }
 

@@ -406,17 +406,21 @@ namespace ClientServerCommon {
           }
         }
       }
-      // Removal happens after the loop because changing a List during foreach throws. Contexts
-      // that Connect marked for removal go here.
-      WaitAuthingNetContextList.RemoveAll(p => p.NetContextStatus == NetContextStatus.WaitRemove);
-      foreach (KeyValuePair<string, NetContext> contextKV in NetContextManager.NetContextMap) {
-        NetContextSocketConnector netContext = contextKV.Value as NetContextSocketConnector;
-        // A missing socket, Closed and Failed all count as a lost link.
-        if (netContext.SocketInfo == null || netContext.SocketInfo.SocketInfoStatus == SocketInfoStatus.Closed || netContext.SocketInfo.SocketInfoStatus == SocketInfoStatus.Failed) {
-          if (netContext.NeedAutoReconnect) {
-            // Queues a fresh context under the same mark. The bound context stays in the map, and
-            // the duplicate guard in AddConnect stops a second queue.
-            AddConnect(netContext.GetNetContextMark(), netContext.Domain, netContext.ServerPort, netContext.NeedAutoReconnect, netContext.FirstAuthMessage);
+      // Under the lock that RebindThenConnectCompleted takes on the receiver thread, so a link
+      // that is being rebound is neither seen as lost nor queued twice.
+      lock (WaitAuthingNetContextList) {
+        // Removal happens after the loop because changing a List during foreach throws. Contexts
+        // that Connect marked for removal go here.
+        WaitAuthingNetContextList.RemoveAll(p => p.NetContextStatus == NetContextStatus.WaitRemove);
+        foreach (KeyValuePair<string, NetContext> contextKV in NetContextManager.NetContextMap) {
+          NetContextSocketConnector netContext = contextKV.Value as NetContextSocketConnector;
+          // A missing socket, Closed and Failed all count as a lost link.
+          if (netContext.SocketInfo == null || netContext.SocketInfo.SocketInfoStatus == SocketInfoStatus.Closed || netContext.SocketInfo.SocketInfoStatus == SocketInfoStatus.Failed) {
+            if (netContext.NeedAutoReconnect) {
+              // Queues a fresh context under the same mark. The bound context stays in the map, and
+              // the duplicate guard in AddConnect stops a second queue.
+              AddConnect(netContext.GetNetContextMark(), netContext.Domain, netContext.ServerPort, netContext.NeedAutoReconnect, netContext.FirstAuthMessage);
+            }
           }
         }
       }
@@ -474,12 +478,14 @@ namespace ClientServerCommon {
     /// </summary>
     public bool RebindThenConnectCompleted(NetContextSocketConnector netContextNew, bool isReconnect) {
       NetContext netContextBind = null;
-      // Local netContext after connected server, we should remove
-      WaitAuthingNetContextList.Remove(netContextNew);
-      if (NetContextManager.Bind(netContextNew, netContextNew.SocketInfo, false, isReconnect, out netContextBind)) {
-        LogUtilServer.All.Info("RebindThenConnectCompleted. netContextNew = [" + netContextNew.Flag + "] ,netContextBind = [" + netContextBind.Flag + "] + isReconnect = " + isReconnect);
-        netContextBind.SetInAuthingCompleted();
-        return true;
+      lock (WaitAuthingNetContextList) {
+        // Local netContext after connected server, we should remove
+        WaitAuthingNetContextList.Remove(netContextNew);
+        if (NetContextManager.Bind(netContextNew, netContextNew.SocketInfo, false, isReconnect, out netContextBind)) {
+          LogUtilServer.All.Info("RebindThenConnectCompleted. netContextNew = [" + netContextNew.Flag + "] ,netContextBind = [" + netContextBind.Flag + "] + isReconnect = " + isReconnect);
+          netContextBind.SetInAuthingCompleted();
+          return true;
+        }
       }
       return false;
     }

@@ -108,19 +108,24 @@ namespace IOCP.Server
         //====== Client/Server ============================================================
         private void InitUserTokenPool()
         {
-            // Every token is built up front with buffers of _bufferSize, so setting BufferSize has
-            // effect only before InitServer or InitClient.
+            // Every token is built up front with buffers of _bufferSize, so setting BufferSize
+            // after InitServer or InitClient reaches only the tokens that replace closed ones.
             m_userTokenPool = new AsyncUserTokenPool(m_maxClient);
             for (int i = 0; i < m_maxClient; i++)
             {
-                AsyncUserToken userToken = new AsyncUserToken(_bufferSize);
-
-                // Attach the SocketAsyncEventArgs object to its event handler.
-                userToken.ReceiveEventArgs.Completed += new EventHandler<SocketAsyncEventArgs>(OnIOCompleted);
-                userToken.SendEventArgs.Completed += new EventHandler<SocketAsyncEventArgs>(OnIOCompleted);
                 // Add the object to the pool.
-                m_userTokenPool.Push(userToken);
+                m_userTokenPool.Push(NewUserToken());
             }
+        }
+
+        private AsyncUserToken NewUserToken()
+        {
+            AsyncUserToken userToken = new AsyncUserToken(_bufferSize);
+
+            // Attach the SocketAsyncEventArgs object to its event handler.
+            userToken.ReceiveEventArgs.Completed += new EventHandler<SocketAsyncEventArgs>(OnIOCompleted);
+            userToken.SendEventArgs.Completed += new EventHandler<SocketAsyncEventArgs>(OnIOCompleted);
+            return userToken;
         }
 
         public void StartServer()
@@ -489,18 +494,18 @@ namespace IOCP.Server
             }
 
             Interlocked.Decrement(ref _clientCount); // Decrement the counter keeping track of the total number of clients connected to the server.
-            // Cleared before the token goes back to the pool so repeated close calls stop at the
-            // null check.
+            // Cleared so repeated close calls stop at the null check.
             userToken.ConnectSocket = null;
+
+            // The SocketInfo keeps this token, and the bytes it has not read yet, until it is
+            // released, so a fresh token takes its place in the pool: no later connection is
+            // failed or read through the old SocketInfo.
+            userToken.SocketInfoRef.SetFailed();
 
             // Frees one accept slot for the blocked accept loop.
             _maxAcceptedClients.Release(); // Free up space in the semaphore, so that the listener can accept another client now.
 
-            m_userTokenPool.Push(userToken);
-
-            // Runs after the token is already back in the pool, so the SocketInfo is reached
-            // through a token that another connection may have popped.
-            userToken.SocketInfoRef.SetFailed();
+            m_userTokenPool.Push(NewUserToken());
         }
 
 
