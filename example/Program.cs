@@ -67,7 +67,12 @@ class Program
             Console.WriteLine("server failed to listen on 127.0.0.1:" + port);
             return 1;
         }
-        StartLogic(server.SocketInfoManager, socketInfo => ServerProcess(server.NetContextManager, socketInfo), server.NetContextManager);
+        StartLogic(server.SocketInfoManager, socketInfo => ServerProcess(server.NetContextManager, socketInfo), () =>
+        {
+            server.NetContextManager.CheckSocketInfoDisconnect();
+            server.NetContextManager.CheckNeedRemoveNetContext(TimeUtil.NowDateTime());
+            server.NetContextManager.CheckRemoveNetContext(TimeUtil.NowDateTime());
+        });
 
         SocketConnectorService client = new SocketConnectorService();
         client.SetSleepTime(2);
@@ -77,7 +82,14 @@ class Program
         client.AddAuthingMessageType(MessageType.REGISTER_PROXY_SERVER_CLIENT);
         client.AddAuthingMessageType(MessageType.REGISTER_PROXY_SERVER_CLIENT_CALL_BACK);
         client.Start();
-        StartLogic(client.SocketInfoManager, ClientProcess, null);
+        StartLogic(client.SocketInfoManager, ClientProcess, () =>
+        {
+            Action action;
+            while (s_clientActions.TryDequeue(out action))
+            {
+                action();
+            }
+        });
         client.AddConnect(Mark, "127.0.0.1", port, true, new RegisterProxyServerClient() { serverId = ServerId });
 
         bool ok = Wait(s_callBacks, "step 1: connect and authenticate");
@@ -90,8 +102,9 @@ class Program
                 int n = i;
                 s_clientActions.Enqueue(() => SendTestRouter(clientContext, "message " + n));
             }
-            ok = Wait(s_answers, "step 2: answer 1") && Wait(s_answers, "step 2: answer 2") && Wait(s_answers, "step 2: answer 3")
-                && Wait(s_feedback, "step 3: heartbeat feedback");
+            ok = Wait(s_answers, "step 2: answer 1") && Wait(s_answers, "step 2: answer 2") && Wait(s_answers, "step 2: answer 3");
+            Console.WriteLine("step 2: three TestRouter sent (serials 1 to 3) and " + (ok ? "three answers received" : "not all answered"));
+            ok = ok && Wait(s_feedback, "step 3: heartbeat feedback");
         }
         if (ok)
         {
@@ -131,10 +144,11 @@ class Program
     }
 
     /// <summary>
-    /// One logic thread: registers once, then takes each SocketInfo in turn, hands it to process,
-    /// moves its context's waiting messages to the send queue and releases it.
+    /// One logic thread: registers once, then each pass runs eachPass, takes the next SocketInfo,
+    /// hands it to process, moves its context's waiting messages to the send queue and releases
+    /// it. The client's sends run here too (eachPass), since a context belongs to its logic thread.
     /// </summary>
-    static void StartLogic(SocketInfoManager socketInfoManager, Action<SocketInfo> process, NetContextManager serverContexts)
+    static void StartLogic(SocketInfoManager socketInfoManager, Action<SocketInfo> process, Action eachPass)
     {
         Thread thread = new Thread(() =>
         {
@@ -142,23 +156,13 @@ class Program
             socketInfoManager.RegisterThread(threadId);
             while (s_running)
             {
-                Action action;
-                while (serverContexts == null && s_clientActions.TryDequeue(out action))
-                {
-                    action();
-                }
+                eachPass();
                 SocketInfo socketInfo = socketInfoManager.select(SocketInfoSelectorType.LogicProcesser, threadId);
                 if (socketInfo != null)
                 {
                     process(socketInfo);
                     socketInfo.CheckNetContextWaitSendMessage();
                     socketInfo.UnOccupied();
-                }
-                if (serverContexts != null)
-                {
-                    serverContexts.CheckSocketInfoDisconnect();
-                    serverContexts.CheckNeedRemoveNetContext(TimeUtil.NowDateTime());
-                    serverContexts.CheckRemoveNetContext(TimeUtil.NowDateTime());
                 }
                 Thread.Sleep(2);
             }
