@@ -30,22 +30,30 @@ public class XServiceTests
     [Fact]
     public void StartRunsOnRunOnEveryWorkThreadUntilStop()
     {
-        CountingService service = new CountingService();
-        service.InitWorkThreadCount(2);
-        service.SetSleepTime(1);
+        // Many rounds of eight threads that leave the service's thread list together on Stop.
+        for (int round = 0; round < 100; round++)
+        {
+            CountingService service = new CountingService();
+            service.InitWorkThreadCount(8);
+            service.SetSleepTime(1);
 
-        Assert.True(service.Start());
-        Assert.True(service.IsRunning());
-        Assert.Same(service, XServiceManager.Instance.GetService(service));
-        Assert.True(WaitFor(() => service.Runs > 10));
-        Assert.True(WaitFor(() => service.GetThreadIds().Count == 2));
+            Assert.True(service.Start());
+            Assert.True(service.IsRunning());
+            Assert.Same(service, XServiceManager.Instance.GetService(service));
+            Assert.True(WaitFor(() => service.Runs > 10));
+            Assert.True(WaitFor(() => service.GetThreadIds().Count == 8));
 
-        service.Stop();
-        Assert.Equal(1, service.Stops);
-        Assert.True(WaitFor(() => service.GetThreadIds().Count == 0));
-        int runs = service.Runs;
-        Thread.Sleep(30);
-        Assert.Equal(runs, service.Runs);
+            service.Stop();
+            XServiceManager.Instance.RemoveService(service);
+            Assert.Equal(1, service.Stops);
+            Assert.True(WaitFor(() => service.GetThreadIds().Count == 0));
+            if (round == 0)
+            {
+                int runs = service.Runs;
+                Thread.Sleep(30);
+                Assert.Equal(runs, service.Runs);
+            }
+        }
     }
 
     [Fact]

@@ -128,7 +128,7 @@ namespace ClientServerCommon
                 m_currentThreadId = t.ManagedThreadId;
                 OnNewWorkThread(CurrentThreadId);
                 LogUtilServer.All.InfoFormat("<Service : {0}> new ThreadId = [{1}]", GetServiceType(), CurrentThreadId);
-                m_threadList.Add(t);
+                lock (m_threadList) { m_threadList.Add(t); }
             }
             LogUtilServer.All.InfoFormat("<Service : {0}> start end. new thread total count = {1}", GetServiceType(), m_threadList.Count);
             return true;
@@ -190,8 +190,11 @@ namespace ClientServerCommon
                 double msTime = SleepTime <= 10 ? SleepTime : ( (SleepTime - time) > 1 ? (SleepTime - time) : 1 );
                 Thread.Sleep((int)msTime);
             }
-            // Each thread removes itself from m_threadList as it exits.
-            if (m_threadList.Remove(Thread.CurrentThread))
+            // Each thread removes itself from m_threadList as it exits, under the list's lock, since
+            // the threads of one service exit together.
+            bool removed;
+            lock (m_threadList) { removed = m_threadList.Remove(Thread.CurrentThread); }
+            if (removed)
             {
                 LogUtilServer.All.InfoFormat("<Service : {0}> remove ThreadId = [{1}] ", GetServiceType(), CurrentThreadId);
             }
@@ -223,9 +226,12 @@ namespace ClientServerCommon
             // Lists only threads still in m_threadList. Threads that have exited have already
             // removed themselves.
             List<int> tids = new List<int>();
-            foreach (Thread t in m_threadList)
+            lock (m_threadList)
             {
-                tids.Add(t.ManagedThreadId);
+                foreach (Thread t in m_threadList)
+                {
+                    tids.Add(t.ManagedThreadId);
+                }
             }
             return tids;
         }
