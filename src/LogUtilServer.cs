@@ -13,24 +13,30 @@ public class LogUtilServer
         get
         {
             // A module is created lazily on first use of this property.
-            LogHelperServer logger = GetModuleLogHelperServer(DefaultModuleName);
-            if (logger == null)
+            lock (m_logHelperServers)
             {
-                logger = SetModule(DefaultModuleName);
+                LogHelperServer logger = GetModuleLogHelperServer(DefaultModuleName);
+                if (logger == null)
+                {
+                    logger = SetModule(DefaultModuleName);
+                }
+                return logger;
             }
-            return logger;
         }
     }
     public static LogHelperServer GameLogic
     {
         get
         {
-            LogHelperServer logger = GetModuleLogHelperServer(GameModuleName);
-            if (logger == null)
+            lock (m_logHelperServers)
             {
-                logger = SetModule(GameModuleName);
+                LogHelperServer logger = GetModuleLogHelperServer(GameModuleName);
+                if (logger == null)
+                {
+                    logger = SetModule(GameModuleName);
+                }
+                return logger;
             }
-            return logger;
         }
     }
     public const string DefaultModuleName = "All";
@@ -100,8 +106,8 @@ public class LogUtilServer
 
 
     /// <summary>
-    /// Throws on a repeated name, so callers that may race should go through All or GameLogic.
-    /// Nothing here locks the dictionary.
+    /// Throws on a repeated name, so callers that may race should go through All or GameLogic,
+    /// which check and create under the dictionary's lock.
     /// </summary>
     public static LogHelperServer SetModule(string moduleName)
     {
@@ -120,7 +126,7 @@ public class LogUtilServer
         }
 
         logHelper.LogHelper.SetLogLevel(m_logLevelSetting);
-        m_logHelperServers.Add(moduleName, logHelper);
+        lock (m_logHelperServers) { m_logHelperServers.Add(moduleName, logHelper); }
 
         return logHelper;
     }

@@ -9,6 +9,12 @@ public class PeriodUtil
     public static bool IsNewNaturePeriod(System.DateTime now, System.DateTime last, PeriodType periodType)
     {
         DateTime nextNaturePeriodTime = GetNextNaturePeriodTime(last, periodType);
+        // A MaxValue boundary (Forever) is never reached, and it has no double that turns back
+        // into a DateTime.
+        if (nextNaturePeriodTime == DateTime.MaxValue)
+        {
+            return false;
+        }
         // This is true when the period boundary after last falls between last and now. The exact
         // edge handling depends on TimeUtil.Between.
         if (TimeUtil.Between(TimeUtil.DateTime2Double(last), TimeUtil.DateTime2Double(now), TimeUtil.DateTime2Double(nextNaturePeriodTime)))

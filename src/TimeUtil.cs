@@ -138,8 +138,8 @@ public class TimeUtil {
     //转为字符串
     public static string DateTimeToString(DateTime dateTime) {
         // Seven fraction digits keep full tick precision. StringToDateTime parses this exact
-        // pattern, so the two formats must stay identical.
-        return $"{dateTime:yyyy/MM/dd-HH:mm:ss-fffffff}";
+        // pattern with the invariant culture, so the two formats must stay identical.
+        return dateTime.ToString("yyyy/MM/dd-HH:mm:ss-fffffff", System.Globalization.CultureInfo.InvariantCulture);
     }
 
     //字符串转为时间

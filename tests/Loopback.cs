@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -41,23 +42,12 @@ public class Loopback : IDisposable
         return register;
     }
 
-    public Loopback(double serverHeartBeatIntervalTime = 30)
+    public Loopback(double serverHeartBeatIntervalTime = 30, bool listen = true)
     {
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         Port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-
-        Server.SetListenIpAndPort(IPAddress.Loopback, Port);
-        Server.SetSleepTime(2);
-        Server.SetHeartBeatIntervalTime(serverHeartBeatIntervalTime);
-        Server.SetMessageRegister(NewRegister(), NewRegister());
-        Server.SetNetChannel(NetChannel.GameServer);
-        if (!Server.Start())
-        {
-            throw new Exception("listen failed on " + Port);
-        }
-        Server.SocketInfoManager.RegisterThread(m_threadId);
 
         Client.SetSleepTime(2);
         Client.SetHeartBeatIntervalTime(1);
@@ -67,6 +57,30 @@ public class Loopback : IDisposable
         Client.AddAuthingMessageType(MessageType.REGISTER_PROXY_SERVER_CLIENT_CALL_BACK);
         Client.Start();
         Client.SocketInfoManager.RegisterThread(m_threadId);
+
+        Server.SetHeartBeatIntervalTime(serverHeartBeatIntervalTime);
+        if (listen)
+        {
+            Listen();
+        }
+    }
+
+    public void Listen()
+    {
+        Server.SetListenIpAndPort(IPAddress.Loopback, Port);
+        Server.SetSleepTime(2);
+        Server.SetMessageRegister(NewRegister(), NewRegister());
+        Server.SetNetChannel(NetChannel.GameServer);
+        if (!Server.Start())
+        {
+            throw new Exception("listen failed on " + Port);
+        }
+        Server.SocketInfoManager.RegisterThread(m_threadId);
+    }
+
+    public bool Authed()
+    {
+        return ClientReceived.Any(m => m.MessageId == MessageType.REGISTER_PROXY_SERVER_CLIENT_CALL_BACK);
     }
 
     public NetContext ClientContext { get { return Client.GetNetContext(Mark); } }

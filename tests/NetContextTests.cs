@@ -63,9 +63,11 @@ public class NetContextTests
             context.sendMessage(Msg());
         }
 
-        Assert.Equal(max, context.TempCachedSendMessage.Count);
-        Assert.Equal(6, context.TempCachedSendMessage[0].SerialNumber);
-        Assert.Equal(max + 5, context.TempCachedSendMessage[max - 1].SerialNumber);
+        // Index serial - 1 holds that serial while it is among the newest max, then null.
+        Assert.Equal(max + 5, context.TempCachedSendMessage.Count);
+        Assert.Null(context.TempCachedSendMessage[4]);
+        Assert.Equal(6, context.TempCachedSendMessage[5].SerialNumber);
+        Assert.Equal(max + 5, context.TempCachedSendMessage[max + 4].SerialNumber);
     }
 
     [Fact]

@@ -81,5 +81,13 @@ public class NetToolsTests
         List<NetMessage> received = NetTools.deserializeNetMessagesFromBytes(bytes, m_register.ProbuffRegister);
 
         AssertSame(sent, received);
+
+        // Cut at every length, only the records that are whole come back.
+        int firstLength = NetTools.serializeNetMessagesToBytes(sent.Take(1).ToList(), m_register.ProbuffRegister).Length;
+        for (int cut = 0; cut < bytes.Length; cut++)
+        {
+            List<NetMessage> partial = NetTools.deserializeNetMessagesFromBytes(bytes.Take(cut).ToArray(), m_register.ProbuffRegister);
+            Assert.Equal(sent.Take(cut < firstLength ? 0 : 1).Select(m => m.SerialNumber), partial.Select(m => m.SerialNumber));
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
 using ClientServerCommon;
 using NetMessageCommon;
 using ServerCommon;
@@ -30,7 +31,7 @@ public class NetworkTests
             using (Loopback loopback = new Loopback())
             {
                 loopback.Connect();
-                Assert.True(loopback.Pump(() => loopback.ClientReceived.Any(m => m.MessageId == MessageType.REGISTER_PROXY_SERVER_CLIENT_CALL_BACK)));
+                Assert.True(loopback.Pump(loopback.Authed));
                 Assert.Equal(NetContextStatus.Authed, loopback.ClientContext.NetContextStatus);
                 Assert.Equal(new[] { false }, loopback.ServerBinds);
 
@@ -59,7 +60,7 @@ public class NetworkTests
         using (Loopback loopback = new Loopback())
         {
             loopback.Connect();
-            Assert.True(loopback.Pump(() => loopback.ClientReceived.Any(m => m.MessageId == MessageType.REGISTER_PROXY_SERVER_CLIENT_CALL_BACK)));
+            Assert.True(loopback.Pump(loopback.Authed));
             NetContext clientContext = loopback.ClientContext;
             NetContext serverContext = loopback.ServerContext;
             clientContext.sendMessage(Router("before"));
@@ -97,6 +98,105 @@ public class NetworkTests
             Assert.True(loopback.Pump(() => loopback.Server.SocketInfoManager.ClientSocketList.Count == 0));
             silent.ReceiveTimeout = 5000;
             Assert.Equal(0, silent.GetStream().Read(new byte[1], 0, 1));
+        }
+    }
+
+    [Fact]
+    public void ServerStopClosesItsLinksAndStopAllReturns()
+    {
+        using (Loopback loopback = new Loopback())
+        using (TcpClient plain = new TcpClient("127.0.0.1", loopback.Port))
+        {
+            loopback.Connect();
+            Assert.True(loopback.Pump(() => loopback.Authed() && loopback.Server.SocketInfoManager.ClientSocketList.Count == 2));
+
+            loopback.Server.Stop();
+            plain.ReceiveTimeout = 5000;
+            Assert.Equal(0, plain.GetStream().Read(new byte[1], 0, 1));
+            Assert.True(loopback.Pump(() => !loopback.Client.HasConnectServer(Loopback.Mark)));
+
+            Thread stopAll = new Thread(XServiceManager.Instance.StopAll) { IsBackground = true };
+            stopAll.Start();
+            Assert.True(stopAll.Join(10000));
+        }
+    }
+
+    [Fact]
+    public void RefusedConnectIsNotALiveLinkAndConnectsOnceTheServerListens()
+    {
+        using (Loopback loopback = new Loopback(listen: false))
+        {
+            loopback.Connect();
+            string lastError = null;
+            Assert.True(loopback.Pump(() => (lastError = loopback.Client.GetLastError()) != null));
+            Assert.Equal(SocketConnectorService.SOCKET_CONNECT_FAILED, lastError);
+            Assert.False(loopback.Client.HasConnectServer(Loopback.Mark));
+
+            loopback.Listen();
+            Assert.True(loopback.Pump(loopback.Authed));
+            Assert.True(loopback.Client.HasConnectServer(Loopback.Mark));
+        }
+    }
+
+    private static Loopback AuthedWithBurst(int count)
+    {
+        Loopback loopback = new Loopback();
+        loopback.Connect();
+        Assert.True(loopback.Pump(loopback.Authed));
+        // Queued together, these leave in one packet of about 11 KB, far above the 1 KB buffers.
+        for (int i = 1; i <= count; i++)
+        {
+            loopback.ServerContext.sendMessage(Router("burst " + i));
+        }
+        Assert.True(loopback.Pump(() => loopback.ClientReceived.Count(m => m.MessageId == MessageType.TEST_ROUTER) == count));
+        return loopback;
+    }
+
+    [Fact]
+    public void ABurstLargerThanTheSocketBufferArrivesWholeAndInOrder()
+    {
+        using (Loopback loopback = AuthedWithBurst(150))
+        {
+            Assert.Equal(Enumerable.Range(2, 150), Serials(loopback.ClientReceived, MessageType.TEST_ROUTER));
+            Assert.Equal(Enumerable.Range(1, 150).Select(i => "burst " + i), loopback.ClientReceived.Where(m => m.MessageId == MessageType.TEST_ROUTER).Select(m => ((TestRouter)m.ProbuffObject).testContent));
+        }
+    }
+
+    [Fact]
+    public void RepairAfterMoreMessagesThanTheCacheHoldsResendsTheNewest()
+    {
+        // The auth answer is serial 1, so the burst ends at serial 150.
+        using (Loopback loopback = AuthedWithBurst(149))
+        {
+            NetContext client = loopback.ClientContext;
+            client.SetLastReceivedSerialNumber(145, MessageType.TEST_ROUTER, client.NetContextGuidOfLastReceiveSerailNumber);
+            client.SetNeedRequestRepairSendMessage(new RequestRepairSendMessage() { lastReceiveSerialNumber = 145 });
+
+            Assert.True(loopback.Pump(() => loopback.ClientReceived.Count(m => m.MessageId == MessageType.TEST_ROUTER) == 154));
+            Assert.Equal(new[] { 146, 147, 148, 149, 150 }, Serials(loopback.ClientReceived, MessageType.TEST_ROUTER).Skip(149));
+            Assert.Equal(150, client.LastReceiveSerialNumber);
+        }
+    }
+
+    [Fact]
+    public void InAsyncSocketModeTheServerReleasesALinkSoonAfterTheConnectorDisconnects()
+    {
+        SocketModuleType saved = SocketConstant.SocketModuleType;
+        SocketConstant.SocketModuleType = SocketModuleType.AsyncSocket;
+        try
+        {
+            using (Loopback loopback = new Loopback())
+            {
+                loopback.Connect();
+                Assert.True(loopback.Pump(loopback.Authed));
+
+                loopback.Client.Disconnect(Loopback.Mark);
+                Assert.True(loopback.Pump(() => loopback.Server.SocketInfoManager.ClientSocketList.Count == 0, 5));
+            }
+        }
+        finally
+        {
+            SocketConstant.SocketModuleType = saved;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using NetMessageCommon;
 using Xunit;
 
@@ -15,6 +16,17 @@ public class TimeUtilTests
         Assert.Equal(DateTime.MinValue, TimeUtil.StringToDateTime("not a time"));
         Assert.Equal(DateTime.MinValue, TimeUtil.CompactStringToDateTime("2024-02-29"));
         Assert.Equal(time, TimeUtil.Double2DateTime(TimeUtil.DateTime2Double(time)), TimeSpan.FromMilliseconds(1));
+
+        CultureInfo saved = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(time, TimeUtil.StringToDateTime(TimeUtil.DateTimeToString(time)));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = saved;
+        }
     }
 
     [Fact]
@@ -50,6 +62,7 @@ public class TimeUtilTests
         Assert.True(PeriodUtil.IsNewNaturePeriod(new DateTime(2024, 2, 1, 0, 0, 5), last, PeriodType.Daily));
         Assert.False(PeriodUtil.IsNewNaturePeriod(new DateTime(2024, 1, 31, 23, 59, 50), last, PeriodType.Minute));
         Assert.True(PeriodUtil.IsNewNaturePeriod(new DateTime(2024, 2, 1, 0, 0, 5), last, PeriodType.Monthly));
+        Assert.False(PeriodUtil.IsNewNaturePeriod(new DateTime(2999, 1, 1), last, PeriodType.Forever));
     }
 
     [Fact]

@@ -275,15 +275,16 @@ namespace ClientServerCommon
         }
 
         /// <summary>
-        /// Reads one record in the order getBytes writes it; both lengths are checked against the
-        /// bytes left before anything is allocated.
+        /// Reads one record in the order getBytes writes it; the guid with the fixed fields after
+        /// it, and then the content, are checked against the bytes left before anything is
+        /// allocated, so a cut record throws.
         /// </summary>
         public static NetMessage GetNetMessage(MemoryStream memoryStream, ProbuffRegister probuffRegister, out int messageContentLength)
         {
             MessageType messageId = (MessageType)readShortFromMemoryStream(memoryStream);
 
             short guidLength = readShortFromMemoryStream(memoryStream);
-            if (guidLength < 0 || guidLength > memoryStream.Length - memoryStream.Position)
+            if (guidLength < 0 || guidLength > memoryStream.Length - memoryStream.Position - (messageHeadSize - 2 - 2))
             {
                 throw new InvalidDataException("Invalid guid length " + guidLength);
             }

@@ -230,25 +230,25 @@ namespace ClientServerCommon {
         netContext.SocketInfo.SocketConnectSuccess = false;
         tempClient.BeginConnect(ipAddress, port, new AsyncCallback(CallBackMethod), netContext);
 
-        // If the wait times out, the callback may still run later. The socket is closed here in
-        // that case.
+        // If the wait times out, the callback may still run later. A refused or timed-out attempt
+        // closes the SocketInfo here, so the link no longer reads as Working.
         if (netContext.SocketInfo.SocketConnectTimeoutObject.WaitOne(timeoutMSec, false)) {
           if (netContext.SocketInfo.SocketConnectSuccess) {
             LogUtilServer.All.Info("====> connect success. [" + ipAddress.ToString() + "] PORT[" + port.ToString() + "] AddressFamily[" + ipAddress.AddressFamily.ToString() + "]");
           } else {
             LogUtilServer.All.Info("====> connect failed. [" + ipAddress.ToString() + "] PORT[" + port.ToString() + "] AddressFamily[" + ipAddress.AddressFamily.ToString() + "]");
-            tempClient.Close();
+            socketInfo.close();
+            m_lastError = SOCKET_CONNECT_FAILED;
             return false;
           }
         } else {
           LogUtilServer.All.Error("Socket Connect TimeOut. [" + ipAddress.ToString() + "] PORT[" + port.ToString() + "] AddressFamily[" + ipAddress.AddressFamily.ToString() + "]");
-          tempClient.Close();
+          socketInfo.close();
+          m_lastError = SOCKET_CONNECT_FAILED;
           return false;
         }
       } catch (Exception err) {
         LogUtilServer.All.Error("socket connect failed. ", err);
-        // m_lastError is set only on an exception or on full success. A timeout or a refused
-        // connect returns false and leaves it unchanged.
         m_lastError = SOCKET_CONNECT_FAILED;
         return false;
       }

@@ -1,48 +1,56 @@
-using System.Collections.Generic;
+using System;
 using System.Text;
 
 namespace Game7Util
 {
     /// <summary>
-    /// Keeps the newest maxSize items: adding past that drops the oldest. Index 0 is the oldest
-    /// item kept.
+    /// A cycle over the newest maxSize items. Count is the number of items ever added, and
+    /// this[i] is the i-th item added while it is among the newest maxSize, then null (default)
+    /// once it has dropped out. NetContext adds every numbered message, so index serial - 1 holds
+    /// that serial for as long as it is kept.
     /// </summary>
     public class CycleList<T>
     {
-        private List<T> m_items = new List<T>();
+        private T[] m_items = new T[0];
+        private int m_count;
         private int m_maxSize;
 
         public void Init(int maxSize)
         {
             m_maxSize = maxSize;
+            m_items = new T[maxSize];
         }
 
         public int Count
         {
-            get { return m_items.Count; }
+            get { return m_count; }
         }
 
         public T this[int index]
         {
-            get { return m_items[index]; }
+            get
+            {
+                if (index < 0 || index >= m_count)
+                {
+                    throw new ArgumentOutOfRangeException("index");
+                }
+                return index < m_count - m_maxSize ? default(T) : m_items[index % m_maxSize];
+            }
         }
 
         public void Add(T item)
         {
-            m_items.Add(item);
-            if (m_items.Count > m_maxSize)
-            {
-                m_items.RemoveAt(0);
-            }
+            m_items[m_count % m_maxSize] = item;
+            m_count++;
         }
 
         public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
             sb.Append("[CycleList Count = " + Count + " MaxSize = " + m_maxSize);
-            foreach (T item in m_items)
+            for (int i = Math.Max(0, m_count - m_maxSize); i < m_count; i++)
             {
-                sb.Append(" " + item);
+                sb.Append(" " + this[i]);
             }
             sb.Append("]");
             return sb.ToString();

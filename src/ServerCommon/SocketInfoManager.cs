@@ -96,6 +96,7 @@ namespace ServerCommon
                 foreach (SocketInfo socketInfo in m_clientSocketList)
                 {
                     socketInfo.WantToClose("SocketInfoManager.CloseAll()");
+                    socketInfo.close();
 
                     LogUtilServer.All.Info("SocketInfoManager.CloseAll(). shutdown socket ...   " + socketInfo.flag);
                 }

@@ -271,7 +271,9 @@ namespace ServerCommon
 
             if (socketInfo.socketInfoType == SocketInfoType.Client || SocketConstant.SocketModuleType == SocketModuleType.AsyncSocket)
             {
-                if (socketInfo.socket.Available == 0)
+                // A closed peer also gives Available == 0, but it polls readable, and its Receive
+                // returns zero bytes below.
+                if (socketInfo.socket.Available == 0 && !socketInfo.socket.Poll(0, System.Net.Sockets.SelectMode.SelectRead))
                 {
                     return null;
                 }

@@ -216,6 +216,9 @@ namespace ServerCommon
                 buffToWrite.Position = pointer;
                 buffToWrite.Read(temp, 0, length);
 
+                // A non-blocking socket throws WouldBlock while its send buffer is full, so wait
+                // until it can take more, for at most SOCKET_TIME_OUT.
+                socket.Poll(SocketParam.SOCKET_TIME_OUT * 1000, SelectMode.SelectWrite);
                 int sendLen = socket.Send(temp);//必须发送没所有的，不然无法断开socket
                 socket.Send(temp, 0, 0, SocketFlags.None);
                 LogUtilServer.All.Debug("send partical. len = " + sendLen + " of " + buffToWrite.Length);
