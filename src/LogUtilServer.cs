@@ -13,30 +13,30 @@ public class LogUtilServer
         get
         {
             // A module is created lazily on first use of this property.
-            lock (m_logHelperServers)
-            {
-                LogHelperServer logger = GetModuleLogHelperServer(DefaultModuleName);
-                if (logger == null)
-                {
-                    logger = SetModule(DefaultModuleName);
-                }
-                return logger;
-            }
+            return GetOrSetModule(DefaultModuleName);
         }
     }
     public static LogHelperServer GameLogic
     {
         get
         {
-            lock (m_logHelperServers)
+            return GetOrSetModule(GameModuleName);
+        }
+    }
+    /// <summary>
+    /// Checks and creates under the dictionary's lock, so threads that log their first lines
+    /// together create the module once.
+    /// </summary>
+    private static LogHelperServer GetOrSetModule(string moduleName)
+    {
+        lock (m_logHelperServers)
+        {
+            LogHelperServer logger = GetModuleLogHelperServer(moduleName);
+            if (logger == null)
             {
-                LogHelperServer logger = GetModuleLogHelperServer(GameModuleName);
-                if (logger == null)
-                {
-                    logger = SetModule(GameModuleName);
-                }
-                return logger;
+                logger = SetModule(moduleName);
             }
+            return logger;
         }
     }
     public const string DefaultModuleName = "All";
