@@ -61,9 +61,8 @@ public abstract class DataEntity
 
         foreach (KeyValuePair<String, DataVar> entity in m_dataVars)
         {
-            // If the counts match but a key in this entity is missing from b, this throws
-            // KeyNotFoundException instead of returning false.
-            if (entity.Value.EqualsVar(b.m_dataVars[entity.Key]) == false)
+            // A name missing from b makes the two unequal.
+            if (!b.m_dataVars.ContainsKey(entity.Key) || entity.Value.EqualsVar(b.m_dataVars[entity.Key]) == false)
             {
                 return false;
             }

@@ -157,12 +157,11 @@ public class StringUtil
         for (int i = 0; i <= (source.Length - 1); i++)
         {
             String htmlFormatTag;
-            if (GetHtmlFormatTag(source, i, out htmlFormatTag) == true)
+            HtmlFormatTagInfo info ;
+            // The position i is already known to have a '<' ahead of it, so the pair search starts
+            // from the same point. A tag with no closing tag after it leaves the rest plain text.
+            if (GetHtmlFormatTag(source, i, out htmlFormatTag) == true && GetSubStringBetweenHtmlFormatTag(source, i, htmlFormatTag, out info))
             {
-                HtmlFormatTagInfo info ;
-                // The position i is already known to have a '<' ahead of it, so the pair search
-                // below starts from the same point.
-                GetSubStringBetweenHtmlFormatTag(source, i, htmlFormatTag, out info);
                 // Plain text before the tag becomes its own entry with tag null. For "a<b>x</b>c"
                 // the list is "a", the tagged "<b>x</b>" with inner "x", and then "c".
                 if (i < info.tagStartStartFlagIndex)
@@ -224,6 +223,8 @@ public class StringUtil
 
         //查询结束 头</Index
         info.tagEndStartFlagIndex = source.IndexOf(startEndTagFlag, info.tagStartEndFlagIndex);
+        if (info.tagEndStartFlagIndex == -1)
+            return false;
 
         //查询结束 尾>Index
         info.tagEndEndFlagIndex = source.IndexOf(endEndTagFlag, info.tagEndStartFlagIndex);

@@ -1,5 +1,5 @@
 using Xunit;
 
-// The library keeps static state (SocketConstant, the listen socket, the log modules), so the
+// The library keeps static state (SocketConstant, the log modules), so the
 // tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

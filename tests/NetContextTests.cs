@@ -107,15 +107,20 @@ public class NetContextTests
     {
         NetContextManager manager = new NetContextManager();
         NetContext bound;
-        manager.AddNetContext(Context("a"));
+        NetContext old = Context("a");
+        manager.AddNetContext(old);
         NetContextSocketConnector refused = Context("a");
+        NetContextSocketConnector refusedReconnect = Context("a");
 
         Assert.False(manager.Bind(refused, refused.SocketInfo, true, false, out bound));
+        Assert.False(manager.Bind(refusedReconnect, refusedReconnect.SocketInfo, true, true, out bound));
 
         Assert.Null(bound);
         Assert.Equal(NetContextStatus.WaitRemove, refused.NetContextStatus);
-        Assert.Equal(new NetContext[] { refused }, manager.WaitRemoveNetContextList);
+        Assert.Equal(new NetContext[] { refused, refusedReconnect }, manager.WaitRemoveNetContextList);
         Assert.Empty(refused.WaitSendMessage);
+        // The old context keeps its place, where the usual checks can still remove it.
+        Assert.Same(old, manager.GetNetContext("a"));
     }
 
     [Fact]

@@ -73,6 +73,22 @@ public class NetToolsTests
     }
 
     [Fact]
+    public void ZeroLengthHeartbeatPacketsLeaveTheFollowingPacketsInTheRead()
+    {
+        List<NetMessage> firstPacket = TwoMessages();
+        List<NetMessage> secondPacket = TwoMessages();
+        byte[] heartbeat = new byte[4];
+        byte[] bytes = heartbeat.Concat(Encode(firstPacket)).Concat(heartbeat).Concat(Encode(secondPacket)).Concat(heartbeat).ToArray();
+        MemoryStream pending = null;
+
+        List<NetMessage> received = NetTools.writeTempReceiveBuff(bytes, bytes.Length, ref pending, "test", m_register.ProbuffRegister);
+
+        Assert.Equal(4, received.Count);
+        AssertSame(secondPacket, received.Skip(2).ToList());
+        Assert.Null(pending);
+    }
+
+    [Fact]
     public void SerializedMessagesDeserializeToTheSameMessages()
     {
         List<NetMessage> sent = TwoMessages();

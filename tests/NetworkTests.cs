@@ -175,6 +175,42 @@ public class NetworkTests
             Assert.True(loopback.Pump(() => loopback.ClientReceived.Count(m => m.MessageId == MessageType.TEST_ROUTER) == 154));
             Assert.Equal(new[] { 146, 147, 148, 149, 150 }, Serials(loopback.ClientReceived, MessageType.TEST_ROUTER).Skip(149));
             Assert.Equal(150, client.LastReceiveSerialNumber);
+
+            // The cache holds serials 51 to 150, so serial 50 at the start of this repair is gone;
+            // the rest is resent on the same link.
+            client.SetLastReceivedSerialNumber(50, MessageType.TEST_ROUTER, client.NetContextGuidOfLastReceiveSerailNumber);
+            client.SetNeedRequestRepairSendMessage(new RequestRepairSendMessage() { lastReceiveSerialNumber = 49 });
+            Assert.True(loopback.Pump(() => loopback.ClientReceived.Count(m => m.MessageId == MessageType.TEST_ROUTER) == 254));
+            Assert.Equal(Enumerable.Range(51, 100), Serials(loopback.ClientReceived, MessageType.TEST_ROUTER).Skip(154));
+            Assert.Equal(new[] { false }, loopback.ServerBinds);
+        }
+    }
+
+    [Fact]
+    public void TwoListenServicesInAsyncSocketModeEachKeepTheirOwnListener()
+    {
+        SocketModuleType saved = SocketConstant.SocketModuleType;
+        SocketConstant.SocketModuleType = SocketModuleType.AsyncSocket;
+        try
+        {
+            using (Loopback first = new Loopback())
+            {
+                using (Loopback second = new Loopback())
+                {
+                    first.Connect();
+                    second.Connect();
+                    Assert.True(first.Pump(first.Authed));
+                    Assert.True(second.Pump(second.Authed));
+                }
+                using (TcpClient plain = new TcpClient("127.0.0.1", first.Port))
+                {
+                    Assert.True(first.Pump(() => first.Server.SocketInfoManager.ClientSocketList.Count == 2));
+                }
+            }
+        }
+        finally
+        {
+            SocketConstant.SocketModuleType = saved;
         }
     }
 

@@ -42,5 +42,9 @@ public class StringUtilTests
         Assert.Equal(new[] { "a", "<color=red>b</color>", "c" }, parts.Select(p => p.contextAll));
         Assert.Equal(new[] { "a", "b", "c" }, parts.Select(p => p.contextBetweenTag));
         Assert.Equal(new[] { null, "color", null }, parts.Select(p => p.tag));
+
+        // A tag never closed, or the outer close of nested tags, stays plain text.
+        Assert.Equal(new[] { "a<b>x" }, StringUtil.GetSubStringWithHtmlFormatTag("a<b>x").Select(p => p.contextAll));
+        Assert.Equal(new[] { "<b><i>x</i>", "</b>" }, StringUtil.GetSubStringWithHtmlFormatTag("<b><i>x</i></b>").Select(p => p.contextAll));
     }
 }

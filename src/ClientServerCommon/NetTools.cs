@@ -187,9 +187,9 @@ namespace ClientServerCommon
             
             while (parseMessageHead(ref tempReceiveStream, ref wantToRecevieBodyLength))
             {
-                // A zero body length is treated as a heartbeat, and the rest of the buffer is
-                // discarded with it.
-                if (wantToRecevieBodyLength == 0)
+                // A zero body length is a heartbeat. When it ends the buffer the stream is
+                // dropped; bytes after it are parsed on by the branch below like any packet.
+                if (wantToRecevieBodyLength == 0 && tempReceiveStream.Length == bufferHeadSize)
                 {
                     // heartbeat
                     tempReceiveStream.Dispose();

@@ -179,20 +179,21 @@ namespace ClientServerCommon {
 
     /// <summary>
     /// Runs on the callback thread of BeginConnect. The event is set in finally so the waiting
-    /// ConnectByIp wakes whether EndConnect succeeds or throws.
+    /// ConnectByIp wakes whether EndConnect succeeds or throws. The state is the attempt's own
+    /// SocketInfo, so a late callback of a timed-out attempt cannot signal the next one.
     /// </summary>
     void CallBackMethod(IAsyncResult asyncresult) {
-      NetContextSocketConnector netContext = null;
+      SocketInfo socketInfo = null;
       try {
-        netContext = asyncresult.AsyncState as NetContextSocketConnector;
-        netContext.SocketInfo.socket.EndConnect(asyncresult);
-        netContext.SocketInfo.SocketConnectSuccess = true;
+        socketInfo = asyncresult.AsyncState as SocketInfo;
+        socketInfo.socket.EndConnect(asyncresult);
+        socketInfo.SocketConnectSuccess = true;
       } catch (Exception err) {
-        netContext.SocketInfo.SocketConnectSuccess = false;
+        socketInfo.SocketConnectSuccess = false;
         LogUtilServer.All.Error("", err);
       } finally {
         //Release waiting.
-        netContext.SocketInfo.SocketConnectTimeoutObject.Set();
+        socketInfo.SocketConnectTimeoutObject.Set();
       }
 
     }
@@ -203,8 +204,8 @@ namespace ClientServerCommon {
     /// </summary>
     bool ConnectByIp(NetContextSocketConnector netContext, IPAddress ipAddress, int port, out SocketInfo socketInfo) {
       socketInfo = null;
+      Socket tempClient = null;
       try {
-        Socket tempClient = null;
         // (IP LOCAL) and (IP V6) 
         if (ipAddress.AddressFamily == AddressFamily.InterNetworkV6) {
           tempClient = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
@@ -228,7 +229,7 @@ namespace ClientServerCommon {
         // end the wait at once.
         netContext.SocketInfo.SocketConnectTimeoutObject.Reset();
         netContext.SocketInfo.SocketConnectSuccess = false;
-        tempClient.BeginConnect(ipAddress, port, new AsyncCallback(CallBackMethod), netContext);
+        tempClient.BeginConnect(ipAddress, port, new AsyncCallback(CallBackMethod), socketInfo);
 
         // If the wait times out, the callback may still run later. A refused or timed-out attempt
         // closes the SocketInfo here, so the link no longer reads as Working.
@@ -249,6 +250,9 @@ namespace ClientServerCommon {
         }
       } catch (Exception err) {
         LogUtilServer.All.Error("socket connect failed. ", err);
+        if (tempClient != null) {
+          tempClient.Close();
+        }
         m_lastError = SOCKET_CONNECT_FAILED;
         return false;
       }

@@ -29,7 +29,7 @@ namespace ClientServerCommon
 							//server
         private IPAddress m_ip;
         private int m_listenPort;
-        private static Socket m_listenSocket;
+        private Socket m_listenSocket;
 
         //message processs
         private SocketReceiver socketRecevier = new SocketReceiver();
@@ -281,6 +281,10 @@ namespace ClientServerCommon
             catch (Exception ex)
             {
                 LogUtilServer.All.Error("socket accept error. ", ex);
+                if (clientSocket != null)
+                {
+                    clientSocket.Close();
+                }
             }
         }
 

@@ -102,16 +102,13 @@ namespace ServerCommon
                     }
 
 
-                    // Detaches the old socket before the old context is added again;
-                    // WantToRemoveNetContext on the new context removes the shared mark key, so
-                    // the Add below does not throw.
+                    // Detaches the old socket; the old context keeps its place in the map, and
+                    // WantToRemoveNetContext on the new context leaves that entry alone.
                     oldNetContext.SocketInfo.UnBindNetContext(true);
 
                     WantToRemoveNetContext(netContext, "NetContextManager. isReconnect = true. use old NetContext. Old = [" + oldNetContext.Flag + "] New = [" + netContext.Flag + "]");
 
                     bindNetContext = oldNetContext;
-
-                    AddNetContext(bindNetContext);
                 }
                 else
                 {
@@ -191,9 +188,11 @@ namespace ServerCommon
         public void WantToRemoveNetContext(NetContext netContext, string reason)
         {
             this.WaitRemoveNetContextList.Add(netContext);
-            // Removal is by mark, so if another context now holds that mark, that one is taken out
-            // of the map instead.
-            this.NetContextMap.Remove(netContext.GetNetContextMark());
+            // Only this context leaves the map; another context that holds the same mark stays.
+            if (GetNetContext(netContext.GetNetContextMark()) == netContext)
+            {
+                this.NetContextMap.Remove(netContext.GetNetContextMark());
+            }
 
             netContext.WantToRemove(reason);
         }

@@ -147,7 +147,7 @@ namespace ServerCommon
                 { return false; }
                 // With an empty send queue, a connection is still selected when a repair send is
                 // pending. A Client connection is also selected once its heartbeat interval has
-                // passed, so the sender can issue a heartbeat.
+                // passed, so the sender can issue a heartbeat; a Server connection is not.
                 if (socketInfo.SendMessageQ.Count == 0)
                 {//发送队列没有需要发送的的情况下
                     if (socketInfo.NetContext != null)
@@ -165,6 +165,8 @@ namespace ServerCommon
                         if (TimeUtil.TimeSpanInSecond(socketInfo.lastHeartBeatTime, TimeUtil.NowDateTime()) <= socketInfo.HeartBeatIntervalTime)
                         { return false; }
                     }
+                    else
+                    { return false; }
                 }
             }
             else if (type == SocketInfoSelectorType.LogicProcesser)

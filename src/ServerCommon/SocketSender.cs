@@ -104,6 +104,7 @@ namespace ServerCommon
                                 if (socketInfo.NetContext.TempCachedSendMessage[i] == null)
                                 {
                                     LogUtilServer.All.Info("socketInfo.NetContext.TempCachedSendMessage[i] == null. " + socketInfo.NetContext.TempCachedSendMessage.ToString());
+                                    continue;
                                 }
 
                                 sendingNetMessageList.Add(socketInfo.NetContext.TempCachedSendMessage[i]);

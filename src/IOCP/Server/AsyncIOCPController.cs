@@ -76,7 +76,7 @@ namespace IOCP.Server
             this.ListenIpAddress = listenIPAddress;
             this.ListienPort = listenPort;
             this.m_maxClient = maxClient;
-            // This socket is replaced in StartServer before binding.
+            // This socket is closed and replaced in StartServer before binding.
             m_listenSocket = new Socket(listenIPAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 
             // One semaphore slot per pooled token, so the accept loop blocks instead of popping
@@ -134,7 +134,9 @@ namespace IOCP.Server
             {
                 IsRunning = true;
                 IPEndPoint localEndPoint = new IPEndPoint(this.ListenIpAddress, this.ListienPort);
-                // Create the socket which listens for incoming connections.
+                // Create the socket which listens for incoming connections, in place of the one
+                // InitServer made, which is closed first.
+                m_listenSocket.Close();
                 m_listenSocket = new Socket(localEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 // For an IPv6 address the listener turns off IPv6Only and binds to IPv6Any on the
                 // same port, so it takes IPv4 and IPv6 clients alike while ignoring the specific
@@ -237,17 +239,17 @@ namespace IOCP.Server
                 Socket acceptedSocket = e.AcceptSocket;
 
 
-                // A failed or disconnected accept returns without StartAccept, so accepting stops
-                // and the semaphore slot taken for it is not given back.
+                // A disconnected accept closes its socket and gives its semaphore slot back.
                 if (acceptedSocket.Connected)
                 {
+                    AsyncUserToken userToken = null;
                     try
                     {
                         // Add the count for each new client session.
                         Interlocked.Increment(ref _clientCount);
 
                         // Get a SocketAsyncEventArgs object from the pool.
-                        AsyncUserToken userToken = m_userTokenPool.Pop();
+                        userToken = m_userTokenPool.Pop();
                         userToken.ConnectSocket = acceptedSocket; // You can assign the connectSocket anywhere after you Pop() it if you like.
 
                         // The token is bound to the SocketInfo before the first receive is posted
@@ -267,11 +269,27 @@ namespace IOCP.Server
                     catch (SocketException ex)
                     {
                         LogUtilServer.All.Error(ex.Message, ex);
+                        if (userToken != null && userToken.SocketInfoRef != null)
+                        {
+                            CloseClientSocket(userToken, "ProcessAccept() " + ex.Message);
+                        }
                     }
-
-                    //waiting the New Operation
-                    StartAccept(e);
                 }
+                else
+                {
+                    acceptedSocket.Close();
+                    _maxAcceptedClients.Release();
+                }
+
+                //waiting the New Operation
+                StartAccept(e);
+            }
+            else if (IsRunning)
+            {
+                // A failed accept gives its slot back and accepts again; after Stop the closed
+                // listener's error ends the loop.
+                _maxAcceptedClients.Release();
+                StartAccept(e);
             }
         }
 
@@ -321,7 +339,7 @@ namespace IOCP.Server
 
                 // Each pooled token is handed to one connection at a time and comes back in
                 // CloseClientSocket.
-                SocketInfo socketInfo = null;
+                SocketInfo socketInfo = SocketConnectorServiceRef.OnConnectSocket(socketConnected, SocketConnectorServiceRef.GetNetContext(connectInfo.netContextMark), connectInfo.ip, connectInfo.port);
 
                 userToken.SetSocketInfo(socketInfo);
                 userToken.SetAsyncIOCPServer(this);
@@ -373,7 +391,11 @@ namespace IOCP.Server
                 {
                     if (userToken.ConnectSocket.Connected)
                     {
+                        // Waits until the previous send of these args has completed (ProcessSend
+                        // releases it), then sends only the data's bytes.
+                        userToken.SendBuffSemaphore.WaitOne();
                         Array.Copy(data, 0, e.Buffer, e.Offset, data.Length); //设置发送数据
+                        e.SetBuffer(e.Offset, data.Length);
                         // Synchronous completion is handled inline, since no Completed event
                         // follows.
                         if (!userToken.ConnectSocket.SendAsync(userToken.SendEventArgs))
@@ -397,6 +419,7 @@ namespace IOCP.Server
         private void ProcessSend(SocketAsyncEventArgs e)
         {
             AsyncUserToken userToken = e.UserToken as AsyncUserToken;
+            userToken.SendBuffSemaphore.Release();
 
             if (userToken.SendEventArgs.SocketError == SocketError.Success)
             {
@@ -442,9 +465,9 @@ namespace IOCP.Server
         /// <param name="e">E.</param>
         private void OnIOCompleted(object sender, SocketAsyncEventArgs e)
         {
-            AsyncUserToken userToken = e.UserToken as AsyncUserToken;
             // Accept args carry no AsyncUserToken, so only receive, send and connect completions
-            // come through here.
+            // come through here; a connect's token is its ConnectInfo.
+            object userToken = e.UserToken;
             lock (userToken)
             {
                 switch (e.LastOperation)
@@ -471,41 +494,48 @@ namespace IOCP.Server
         /// <param name="userToken">The user token.</param>
         private void CloseClientSocket(AsyncUserToken userToken, string reason)
         {
-            // A null socket marks an already-closed token, so a second close for the same token
-            // does nothing.
-            if (userToken.ConnectSocket == null)
-                return;
-
-            try
+            lock (userToken)
             {
-                LogUtilServer.All.Info(userToken.SocketInfoRef.flag + " [Shutdown...] reason = " + reason);
+                // A null socket marks an already-closed token, so a second close for the same token
+                // does nothing; the lock keeps a send failure and a receive failure on two threads
+                // from both passing this check.
+                if (userToken.ConnectSocket == null)
+                    return;
 
-                // Shutting down send first lets the peer see the close before the socket is
-                // released; Close runs even if Shutdown throws.
-                userToken.ConnectSocket.Shutdown(SocketShutdown.Send);   // 很重要！禁止socket发送，这样才会响应对方Socket的close
+                try
+                {
+                    LogUtilServer.All.Info(userToken.SocketInfoRef.flag + " [Shutdown...] reason = " + reason);
+
+                    // Shutting down send first lets the peer see the close before the socket is
+                    // released; Close runs even if Shutdown throws.
+                    userToken.ConnectSocket.Shutdown(SocketShutdown.Send);   // 很重要！禁止socket发送，这样才会响应对方Socket的close
+                }
+                catch (System.Exception ex)
+                {
+                    LogUtilServer.All.Error(ex.Message, ex);
+                }
+                finally
+                {
+                    userToken.ConnectSocket.Close();
+                }
+
+                Interlocked.Decrement(ref _clientCount); // Decrement the counter keeping track of the total number of clients connected to the server.
+                // Cleared so repeated close calls stop at the null check.
+                userToken.ConnectSocket = null;
+
+                // The SocketInfo keeps this token, and the bytes it has not read yet, until it is
+                // released, so a fresh token takes its place in the pool: no later connection is
+                // failed or read through the old SocketInfo.
+                userToken.SocketInfoRef.SetFailed();
+
+                // Frees one accept slot for the blocked accept loop; a client has no accept loop.
+                if (SocketInfoType == SocketInfoType.Server)
+                {
+                    _maxAcceptedClients.Release(); // Free up space in the semaphore, so that the listener can accept another client now.
+                }
+
+                m_userTokenPool.Push(NewUserToken());
             }
-            catch (System.Exception ex)
-            {
-                LogUtilServer.All.Error(ex.Message, ex);
-            }
-            finally
-            {
-                userToken.ConnectSocket.Close();
-            }
-
-            Interlocked.Decrement(ref _clientCount); // Decrement the counter keeping track of the total number of clients connected to the server.
-            // Cleared so repeated close calls stop at the null check.
-            userToken.ConnectSocket = null;
-
-            // The SocketInfo keeps this token, and the bytes it has not read yet, until it is
-            // released, so a fresh token takes its place in the pool: no later connection is
-            // failed or read through the old SocketInfo.
-            userToken.SocketInfoRef.SetFailed();
-
-            // Frees one accept slot for the blocked accept loop.
-            _maxAcceptedClients.Release(); // Free up space in the semaphore, so that the listener can accept another client now.
-
-            m_userTokenPool.Push(NewUserToken());
         }
 
 

@@ -1,0 +1,93 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using ClientServerCommon;
+using IOCP.Server;
+using NetMessageCommon;
+using ServerCommon;
+using Xunit;
+
+public class AsyncIOCPControllerTests
+{
+    [Fact]
+    public void ClientConnectsAndGetsItsOnlyTokenBackEachTimeThePeerCloses()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try
+        {
+            IPEndPoint endPoint = (IPEndPoint)listener.LocalEndpoint;
+            AsyncIOCPController controller = new AsyncIOCPController(SocketInfoType.Client);
+            controller.InitClient(new SocketConnectorService(), 1);
+
+            for (int round = 1; round <= 3; round++)
+            {
+                controller.Connect(endPoint, Loopback.Mark, "127.0.0.1", endPoint.Port);
+                using (Socket peer = listener.AcceptSocket())
+                {
+                    // The controller answers the peer's close by closing its own side.
+                    peer.Shutdown(SocketShutdown.Send);
+                    peer.ReceiveTimeout = 5000;
+                    Assert.Equal(0, peer.Receive(new byte[1]));
+                }
+            }
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
+    [Fact]
+    public void ServerSendsCallsQuickerThanTheSocketTakesThemWholeAndInOrder()
+    {
+        SocketModuleType saved = SocketConstant.SocketModuleType;
+        SocketConstant.SocketModuleType = SocketModuleType.AsyncEvent;
+        try
+        {
+            using (Loopback loopback = new Loopback())
+            using (TcpClient peer = new TcpClient("127.0.0.1", loopback.Port))
+            {
+                Assert.True(loopback.Pump(() => loopback.Server.SocketInfoManager.ClientSocketList.Count == 1));
+                AsyncUserToken token = loopback.Server.SocketInfoManager.ClientSocketList[0].AsyncUserTokenRef;
+                // Far more than the socket buffers hold, so later calls meet a send still pending.
+                byte[][] chunks = Enumerable.Range(0, 1000).Select(i => Enumerable.Repeat((byte)i, 1000).ToArray()).ToArray();
+                Exception failure = null;
+                Thread sender = new Thread(() =>
+                {
+                    try
+                    {
+                        foreach (byte[] chunk in chunks)
+                        {
+                            token.AsyncIOCPServer.Send(token.SendEventArgs, chunk);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        failure = e;
+                    }
+                }) { IsBackground = true };
+                sender.Start();
+
+                byte[] received = new byte[chunks.Length * 1000];
+                peer.ReceiveTimeout = 5000;
+                int total = 0;
+                while (total < received.Length)
+                {
+                    int read = peer.GetStream().Read(received, total, received.Length - total);
+                    Assert.True(read > 0, "closed after " + total + " bytes: " + failure);
+                    total += read;
+                }
+                Assert.True(sender.Join(5000));
+                Assert.Null(failure);
+                Assert.Equal(chunks.SelectMany(c => c), received);
+            }
+        }
+        finally
+        {
+            SocketConstant.SocketModuleType = saved;
+        }
+    }
+}
