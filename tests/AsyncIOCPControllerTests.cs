@@ -43,9 +43,7 @@ public class AsyncIOCPControllerTests
     [Fact]
     public void ServerSendsCallsQuickerThanTheSocketTakesThemWholeAndInOrder()
     {
-        SocketModuleType saved = SocketConstant.SocketModuleType;
-        SocketConstant.SocketModuleType = SocketModuleType.AsyncEvent;
-        try
+        Loopback.InMode(SocketModuleType.AsyncEvent, () =>
         {
             using (Loopback loopback = new Loopback())
             using (TcpClient peer = new TcpClient("127.0.0.1", loopback.Port))
@@ -84,10 +82,6 @@ public class AsyncIOCPControllerTests
                 Assert.Null(failure);
                 Assert.Equal(chunks.SelectMany(c => c), received);
             }
-        }
-        finally
-        {
-            SocketConstant.SocketModuleType = saved;
-        }
+        });
     }
 }

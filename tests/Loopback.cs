@@ -65,6 +65,23 @@ public class Loopback : IDisposable
         }
     }
 
+    /// <summary>
+    /// Runs body with the library's socket mode set to mode, and puts the old mode back after.
+    /// </summary>
+    public static void InMode(SocketModuleType mode, Action body)
+    {
+        SocketModuleType saved = SocketConstant.SocketModuleType;
+        SocketConstant.SocketModuleType = mode;
+        try
+        {
+            body();
+        }
+        finally
+        {
+            SocketConstant.SocketModuleType = saved;
+        }
+    }
+
     public void Listen()
     {
         Server.SetListenIpAndPort(IPAddress.Loopback, Port);

@@ -24,9 +24,7 @@ public class NetworkTests
     [InlineData(SocketModuleType.AsyncSocket)]
     public void ClientAuthenticatesAndMessagesGoBothWaysInSerialOrder(SocketModuleType socketModuleType)
     {
-        SocketModuleType saved = SocketConstant.SocketModuleType;
-        SocketConstant.SocketModuleType = socketModuleType;
-        try
+        Loopback.InMode(socketModuleType, () =>
         {
             using (Loopback loopback = new Loopback())
             {
@@ -46,11 +44,7 @@ public class NetworkTests
                 Assert.Equal(new[] { 1 }, Serials(loopback.ClientReceived, MessageType.REGISTER_PROXY_SERVER_CLIENT_CALL_BACK));
                 Assert.Equal(new[] { 2 }, Serials(loopback.ClientReceived, MessageType.TEST_ROUTER));
             }
-        }
-        finally
-        {
-            SocketConstant.SocketModuleType = saved;
-        }
+        });
     }
 
     [Fact]
@@ -189,9 +183,7 @@ public class NetworkTests
     [Fact]
     public void TwoListenServicesInAsyncSocketModeEachKeepTheirOwnListener()
     {
-        SocketModuleType saved = SocketConstant.SocketModuleType;
-        SocketConstant.SocketModuleType = SocketModuleType.AsyncSocket;
-        try
+        Loopback.InMode(SocketModuleType.AsyncSocket, () =>
         {
             using (Loopback first = new Loopback())
             {
@@ -207,19 +199,13 @@ public class NetworkTests
                     Assert.True(first.Pump(() => first.Server.SocketInfoManager.ClientSocketList.Count == 2));
                 }
             }
-        }
-        finally
-        {
-            SocketConstant.SocketModuleType = saved;
-        }
+        });
     }
 
     [Fact]
     public void InAsyncSocketModeTheServerReleasesALinkSoonAfterTheConnectorDisconnects()
     {
-        SocketModuleType saved = SocketConstant.SocketModuleType;
-        SocketConstant.SocketModuleType = SocketModuleType.AsyncSocket;
-        try
+        Loopback.InMode(SocketModuleType.AsyncSocket, () =>
         {
             using (Loopback loopback = new Loopback())
             {
@@ -229,10 +215,6 @@ public class NetworkTests
                 loopback.Client.Disconnect(Loopback.Mark);
                 Assert.True(loopback.Pump(() => loopback.Server.SocketInfoManager.ClientSocketList.Count == 0, 5));
             }
-        }
-        finally
-        {
-            SocketConstant.SocketModuleType = saved;
-        }
+        });
     }
 }
