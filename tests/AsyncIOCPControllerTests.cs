@@ -84,4 +84,67 @@ public class AsyncIOCPControllerTests
             }
         });
     }
+
+    [Fact]
+    public void ServerStopWhilePeersKeepConnectingAndSendingClosesEveryLink()
+    {
+        // A receive that completes with data, or an accept that completes, just as Stop closes
+        // the socket posts again on the closed socket; ten rounds meet both in nearly every run.
+        Loopback.InMode(SocketModuleType.AsyncEvent, () =>
+        {
+            for (int round = 1; round <= 10; round++)
+            {
+                using (Loopback loopback = new Loopback())
+                {
+                    TcpClient[] peers = Enumerable.Range(0, 20).Select(i => new TcpClient("127.0.0.1", loopback.Port)).ToArray();
+                    Assert.True(loopback.Pump(() => loopback.Server.SocketInfoManager.ClientSocketList.Count == peers.Length));
+                    foreach (TcpClient peer in peers)
+                    {
+                        new Thread(() =>
+                        {
+                            try
+                            {
+                                while (true) { peer.Client.Send(new byte[64]); }
+                            }
+                            catch (Exception) { }
+                        }) { IsBackground = true }.Start();
+                    }
+                    bool stopped = false;
+                    Thread connecting = new Thread(() =>
+                    {
+                        while (!stopped)
+                        {
+                            try
+                            {
+                                new TcpClient("127.0.0.1", loopback.Port).Close();
+                            }
+                            catch (SocketException) { }
+                        }
+                    });
+                    connecting.Start();
+                    Thread.Sleep(20);
+
+                    loopback.Server.Stop();
+                    Thread.Sleep(20);
+                    stopped = true;
+                    connecting.Join();
+                    foreach (TcpClient peer in peers)
+                    {
+                        SocketError end = SocketError.Success;
+                        peer.ReceiveTimeout = 5000;
+                        try
+                        {
+                            while (peer.Client.Receive(new byte[64]) > 0) { }
+                        }
+                        catch (SocketException e)
+                        {
+                            end = e.SocketErrorCode;
+                        }
+                        peer.Close();
+                        Assert.NotEqual(SocketError.TimedOut, end);
+                    }
+                }
+            }
+        });
+    }
 }

@@ -463,19 +463,22 @@ namespace ServerCommon
         /// </summary>
         public void UnBindNetContext(bool unBindByReconnect)
         {
+            // Read once: the release worker's close() may clear m_netContext meanwhile, when a
+            // reconnect binds the context while its old connection is being released.
+            NetContext netContext = this.m_netContext;
             if (this.socketInfoType == SocketInfoType.Client)
             {
-                if (this.NetContext != null)
+                if (netContext != null)
                 {
-                    this.m_netContext.SetSocketInfo(null);
+                    netContext.SetSocketInfo(null);
                     this.m_netContext = null;
                 }
                 LogUtilServer.All.Info(flag + " UnBindNetContext netContext = null. socketType == SocketType.Client");
             }
-            else if (this.m_netContext != null)
+            else if (netContext != null)
             {
-                LogUtilServer.All.Info(flag + " UnBindNetContext netContext = " + m_netContext.ToString());
-                this.m_netContext.SetSocketInfo(null);
+                LogUtilServer.All.Info(flag + " UnBindNetContext netContext = " + netContext.ToString());
+                netContext.SetSocketInfo(null);
                 this.m_netContext = null;
                 m_UnBindByReconnect = unBindByReconnect;
             }

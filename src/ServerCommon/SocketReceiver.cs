@@ -293,7 +293,8 @@ namespace ServerCommon
                 socketInfo.SetFailed();
                 return null;
             }
-            else if (SocketConstant.SocketModuleType == SocketModuleType.AsyncEvent)
+            // A server connection that the accept has not yet handed its token has nothing to read.
+            else if (SocketConstant.SocketModuleType == SocketModuleType.AsyncEvent && socketInfo.AsyncUserTokenRef != null)
             {
                 lock (socketInfo.AsyncUserTokenRef.ReceiveBuffer)
                 {

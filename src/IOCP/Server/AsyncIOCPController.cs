@@ -219,8 +219,17 @@ namespace IOCP.Server
             // released by a closed connection.
             _maxAcceptedClients.WaitOne(); // 达到MAX_CONNECTION就阻塞，直到有断开的连接
             // A false return means the accept finished synchronously and raises no Completed
-            // event, so it is handled here.
-            if (!m_listenSocket.AcceptAsync(asyniar))
+            // event, so it is handled here. A listener that Stop has closed ends the loop.
+            bool pending;
+            try
+            {
+                pending = m_listenSocket.AcceptAsync(asyniar);
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
+            if (!pending)
             {
                 this.ProcessAccept(asyniar);
             }
@@ -447,9 +456,18 @@ namespace IOCP.Server
                 }
                 // Re-posts receive right away; a synchronous completion recurses, so a steady
                 // stream of synchronous receives deepens the stack.
-                if (!remoteClientSock.ReceiveAsync(userToken.ReceiveEventArgs))
+                try
                 {
-                    this.ProcessReceive(userToken.ReceiveEventArgs);
+                    if (!remoteClientSock.ReceiveAsync(userToken.ReceiveEventArgs))
+                    {
+                        this.ProcessReceive(userToken.ReceiveEventArgs);
+                    }
+                }
+                catch (ObjectDisposedException)
+                {
+                    // The SocketInfo closed the socket meanwhile (its release, or Stop), so the
+                    // connection ends here as on a failed receive.
+                    CloseClientSocket(userToken, "ProcessReceive() socket closed");
                 }
             }
             else
