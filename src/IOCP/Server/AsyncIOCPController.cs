@@ -520,6 +520,12 @@ namespace IOCP.Server
                 if (userToken.ConnectSocket == null)
                     return;
 
+                // The SocketInfo keeps this token, and the bytes it has not read yet, until it is
+                // released, so a fresh token takes its place in the pool: no later connection is
+                // failed or read through the old SocketInfo. It goes in before the peer can see
+                // the close, so a connect that follows the close finds it there.
+                m_userTokenPool.Push(NewUserToken());
+
                 try
                 {
                     LogUtilServer.All.Info(userToken.SocketInfoRef.flag + " [Shutdown...] reason = " + reason);
@@ -541,9 +547,6 @@ namespace IOCP.Server
                 // Cleared so repeated close calls stop at the null check.
                 userToken.ConnectSocket = null;
 
-                // The SocketInfo keeps this token, and the bytes it has not read yet, until it is
-                // released, so a fresh token takes its place in the pool: no later connection is
-                // failed or read through the old SocketInfo.
                 userToken.SocketInfoRef.SetFailed();
 
                 // Frees one accept slot for the blocked accept loop; a client has no accept loop.
@@ -551,8 +554,6 @@ namespace IOCP.Server
                 {
                     _maxAcceptedClients.Release(); // Free up space in the semaphore, so that the listener can accept another client now.
                 }
-
-                m_userTokenPool.Push(NewUserToken());
             }
         }
 
