@@ -15,9 +15,9 @@ public class MD5Util
     {
         try
         {
-            MD5 s = new MD5CryptoServiceProvider();
+            MD5 md5 = new MD5CryptoServiceProvider();
 
-            byte[] data = s.ComputeHash(Encoding.UTF8.GetBytes(sourceString));
+            byte[] data = md5.ComputeHash(Encoding.UTF8.GetBytes(sourceString));
             StringBuilder sBuilder = new StringBuilder();
             for (int i = 0; i < data.Length; i++)
             {
@@ -40,9 +40,9 @@ public class MD5Util
         try
         {
 
-            MD5 s = new MD5CryptoServiceProvider();
+            MD5 md5 = new MD5CryptoServiceProvider();
             
-            byte[] data = s.ComputeHash(FileUtil.LoadFile(fileName, false));
+            byte[] data = md5.ComputeHash(FileUtil.LoadFile(fileName, false));
             StringBuilder sBuilder = new StringBuilder();
             for(int i = 0; i < data.Length; i++)
             {

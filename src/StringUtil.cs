@@ -73,17 +73,15 @@ public class StringUtil
     //计算一个字符串中ASCII码字符个数
     public static int GetAsciiLetterCount(string s)
     {
-        int num = 0;
-        char ch;
-        foreach (var item in s)
+        int count = 0;
+        foreach (char ch in s)
         {
-            ch = item;
             // char is unsigned, so only the upper bound matters. Each UTF-16 unit counts
             // separately, so a surrogate pair adds 2 to GetOtherLetterCount.
             if (ch >= 0 && ch <= 127)
-                num++;
+                count++;
         }
-        return num;
+        return count;
     }
 
     //计算一个字符串中非ASCII码字符个数

@@ -131,8 +131,8 @@ public class TimeUtil {
     public static DateTime TimeAddSeconds(DateTime dateTime, double seconds) {
         // seconds * 1000 * 10000 converts to ticks, and the cast truncates toward zero. For
         // example, 1.5 s becomes 15,000,000 ticks.
-        TimeSpan span1 = new TimeSpan((long)(seconds * 1000 * 10000));
-        return dateTime + span1;
+        TimeSpan span = new TimeSpan((long)(seconds * 1000 * 10000));
+        return dateTime + span;
     }
 
     //转为字符串

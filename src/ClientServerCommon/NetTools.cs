@@ -205,9 +205,9 @@ namespace ClientServerCommon
                     // header from position 0.
                     if (tempReceiveStream.Length > bufferHeadSize + wantToRecevieBodyLength)
                     {
-                        byte[] continueLoadTestBytes = new byte[tempReceiveStream.Length - tempReceiveStream.Position];
-                        tempReceiveStream.Read(continueLoadTestBytes, 0, continueLoadTestBytes.Length);
-                        tempReceiveStream = new MemoryStream(continueLoadTestBytes);
+                        byte[] remainingBytes = new byte[tempReceiveStream.Length - tempReceiveStream.Position];
+                        tempReceiveStream.Read(remainingBytes, 0, remainingBytes.Length);
+                        tempReceiveStream = new MemoryStream(remainingBytes);
                     }
                     else
                     {

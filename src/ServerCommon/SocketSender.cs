@@ -207,10 +207,10 @@ namespace ServerCommon
             }
 
             int countOfLeft = (int)buffToWrite.Length;
-            int sendByteBufferLength = (int)((float)(buffToWrite.Length) / (float)SocketParam.SEND_SAFE_VALUE) + 1;
+            int sendTimesLeft = (int)((float)(buffToWrite.Length) / (float)SocketParam.SEND_SAFE_VALUE) + 1;
             int pointer = 0;
 
-            while (pointer < buffToWrite.Length && sendByteBufferLength > 0)
+            while (pointer < buffToWrite.Length && sendTimesLeft > 0)
             {
                 int length = (int)(buffToWrite.Length - pointer);
                 byte[] temp = new byte[length];
@@ -228,10 +228,10 @@ namespace ServerCommon
 
                 socketInfo.sendTotalLength += sendLen;
 
-                sendByteBufferLength--;
+                sendTimesLeft--;
             }
 
-            if (sendByteBufferLength == 0 && pointer < buffToWrite.Length)
+            if (sendTimesLeft == 0 && pointer < buffToWrite.Length)
             {
                 LogUtilServer.All.Error("Socket Can't send all data");
             }

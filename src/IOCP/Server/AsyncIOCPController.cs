@@ -198,21 +198,21 @@ namespace IOCP.Server
         服务器会在再次使用这个已经返回连接池的对象的时候报错, 
         自己都不知道是不是已经出问题了. 
         */
-        private void StartAccept(SocketAsyncEventArgs asyniar)
+        private void StartAccept(SocketAsyncEventArgs acceptEventArgs)
         {
             MustBeServer();
 
             // The first call makes the accept args once; later calls reuse the same args, and
             // AcceptSocket has to be cleared first or the next AcceptAsync fails on the socket
             // already handed to a connection.
-            if (asyniar == null)
+            if (acceptEventArgs == null)
             {
-                asyniar = new SocketAsyncEventArgs();
-                asyniar.Completed += new EventHandler<SocketAsyncEventArgs>(OnAcceptCompleted);
+                acceptEventArgs = new SocketAsyncEventArgs();
+                acceptEventArgs.Completed += new EventHandler<SocketAsyncEventArgs>(OnAcceptCompleted);
             }
             else
             {
-                asyniar.AcceptSocket = null;
+                acceptEventArgs.AcceptSocket = null;
             }
 
             // Blocks the calling thread, which may be the completion thread, until a slot is
@@ -223,7 +223,7 @@ namespace IOCP.Server
             bool pending;
             try
             {
-                pending = m_listenSocket.AcceptAsync(asyniar);
+                pending = m_listenSocket.AcceptAsync(acceptEventArgs);
             }
             catch (ObjectDisposedException)
             {
@@ -231,7 +231,7 @@ namespace IOCP.Server
             }
             if (!pending)
             {
-                this.ProcessAccept(asyniar);
+                this.ProcessAccept(acceptEventArgs);
             }
         }
 
