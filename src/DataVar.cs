@@ -14,7 +14,7 @@ public class DataVar
         m_type = type;
         if (m_type == typeof(int))
         {
-            m_value = (int)0;
+            m_value = 0;
         }
         else if (m_type == typeof(long))
         {

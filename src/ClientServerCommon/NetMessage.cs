@@ -99,8 +99,7 @@ namespace ClientServerCommon
                 {
                     IProbuffDeserializer probuffDeserializer = m_probuffRegister.getProbuffDeserializer(MessageId);
                     m_probuffObject = probuffDeserializer.deserialize(MessageContentBuff);
-                    if (LogUtilServer.LogLevelSetting == LogLevel.Debug &&
-                        LogUtilServer.LogLevelSetting == LogLevel.Debug)
+                    if (LogUtilServer.LogLevelSetting == LogLevel.Debug)
                     {
                         string s = "NetMessage Deserialize. " + ToStringDetail();
                         LogUtilServer.All.Debug(s);

@@ -58,19 +58,19 @@ namespace ClientServerCommon
 
         public static void writeIntToMemoryStream(MemoryStream memoryStream, int value)
         {
-            byte[] intBytes = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int32)value));
+            byte[] intBytes = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(value));
             memoryStream.Write(intBytes, 0, intBytes.Length);
         }
 
         public static void writeShortToMemoryStream(MemoryStream memoryStream, short value)
         {
-            byte[] shortBytes = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((short)value));
+            byte[] shortBytes = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(value));
             memoryStream.Write(shortBytes, 0, shortBytes.Length);
         }
 
         public static void writeLongToMemoryStream(MemoryStream memoryStream, long value)
         {
-            byte[] longBytes = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int64)value));
+            byte[] longBytes = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(value));
             memoryStream.Write(longBytes, 0, longBytes.Length);
         }
 
@@ -343,7 +343,7 @@ namespace ClientServerCommon
                     netMessage.Guid, netMessage.GenerateTime, netMessage.SerialNumber,
                     netMessage.SourceNetChannel, netMessage.SourceNetContextMark,
                     netMessage.TargetNetChannel, netMessage.TargetNetContextMark,
-                    (byte[])probuffContent, probuffRegister));
+                    probuffContent, probuffRegister));
             }
 
             MemoryStream memoryStream = new MemoryStream();

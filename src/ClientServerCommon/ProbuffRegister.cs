@@ -74,7 +74,7 @@ namespace ClientServerCommon
         {
             try
             {
-                return (IProbuffSerializer)m_probuffSerializers[messageId];
+                return m_probuffSerializers[messageId];
             }
             catch (Exception e)
             {
@@ -91,7 +91,7 @@ namespace ClientServerCommon
         {
             try
             {
-                return (IProbuffDeserializer)m_probuffDeserializers[messageId];
+                return m_probuffDeserializers[messageId];
             }
             catch (Exception e)
             {

@@ -111,7 +111,7 @@ namespace ServerCommon
 
             OnDeliverForTransmit(netMessage, nextTransferNetChannel, nextTransferNetContextMark);
 
-            if ((int)NetMessageCommon.LogLevel.Debug == (int)LogUtilServer.LogLevelSetting)
+            if (LogUtilServer.LogLevelSetting == NetMessageCommon.LogLevel.Debug)
             {
                 LogUtilServer.All.DeepDebug(Flag + "NetContextRouter Transmit.  " + netMessage.ToString());
             }

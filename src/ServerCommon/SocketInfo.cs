@@ -389,7 +389,7 @@ namespace ServerCommon
         /// </summary>
         public bool isOverCloseDelayTime()
         {
-            if (((TimeSpan)(TimeUtil.NowDateTimeFast - wantToCloseTime)).TotalSeconds > 10)
+            if ((TimeUtil.NowDateTimeFast - wantToCloseTime).TotalSeconds > 10)
             {
                 return true;
             }
