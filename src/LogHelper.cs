@@ -79,13 +79,10 @@ public class LogHelper
     private string GetTimeStamp()
     {
         // NowDateTime() is already local, so ToLocalTime leaves it unchanged.
-        var dateTime = TimeUtil.NowDateTime().ToLocalTime();
-        long span = 0;
-
-        var timeNow = dateTime;
+        var timeNow = TimeUtil.NowDateTime().ToLocalTime();
         // The span counts ticks since the previous stamp. The first call measures from
         // DateTime.MinValue, so it prints a very large number.
-        span = (timeNow - m_lastLogTime).Ticks;
+        long span = (timeNow - m_lastLogTime).Ticks;
 
         // Every formatted line updates this field, and nothing here synchronizes it across
         // threads.

@@ -102,8 +102,7 @@ public class MD5Util
         XmlDocument xmlDoc = new XmlDocument();
 
         //写入<?xml version="1.0" encoding="utf-8"?>
-        XmlDeclaration xmldecl;
-        xmldecl = xmlDoc.CreateXmlDeclaration("1.0", "utf-8", null);
+        XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", "utf-8", null);
         xmlDoc.AppendChild(xmldecl);
 
         XmlElement rootElement = xmlDoc.CreateElement("Md5List");
@@ -111,14 +110,13 @@ public class MD5Util
 
         foreach (FileMD5Info info in fileMd5InfoList)
         {
-            XmlNode node = xmlDoc.CreateElement("file");
-            XmlElement fileElement = (XmlElement)node;
+            XmlElement fileElement = xmlDoc.CreateElement("file");
             XmlAttribute nameAttr = GetXmlAttribute(xmlDoc, "name", info.fileName);
             XmlAttribute md5Attr = GetXmlAttribute(xmlDoc, "md5", info.md5);
             fileElement.SetAttributeNode(nameAttr);
             fileElement.SetAttributeNode(md5Attr);
 
-            rootElement.AppendChild(node);
+            rootElement.AppendChild(fileElement);
         }
         SaveXmlToFile(xmlFilePath, xmlDoc);
 
@@ -167,8 +165,7 @@ public class MD5Util
     {
         // This hashes the fixed file md5list.xml in dirPath, so that list has to be saved there
         // first. The hash covers the file's bytes exactly, so any change in formatting changes it.
-        string md5String = GetMD5HashFromFile(dirPath + @"/md5list.xml");
-        return md5String;
+        return GetMD5HashFromFile(dirPath + @"/md5list.xml");
     }
 
     public static bool SaveMd5OfFileMD5InfoListToXmlFile(string xmlFilePath, string descString, string md5String)
@@ -177,8 +174,7 @@ public class MD5Util
         XmlDocument xmlDoc = new XmlDocument();
 
         //写入<?xml version="1.0" encoding="utf-8"?>
-        XmlDeclaration xmldecl;
-        xmldecl = xmlDoc.CreateXmlDeclaration("1.0", "utf-8", null);
+        XmlDeclaration xmldecl = xmlDoc.CreateXmlDeclaration("1.0", "utf-8", null);
         xmlDoc.AppendChild(xmldecl);
 
         XmlElement rootElement = xmlDoc.CreateElement("FileMD5MD5");

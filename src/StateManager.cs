@@ -110,8 +110,7 @@ public class StateManager : RegisterAble<string, State>
 
     public State GetState(string stateName)
     {
-        State state = getByKey(stateName);
-        return state;
+        return getByKey(stateName);
     }
 
     public bool IsInState(string stateName)

@@ -18,17 +18,14 @@ public class XmlUtil
         XmlSerializer xml = new XmlSerializer(obj.GetType());
         // Writing through XmlTextWriter with UTF-8 puts a byte-order mark at the start of the
         // output.
-        System.Xml.XmlTextWriter XmlWriter = new System.Xml.XmlTextWriter(stream, Encoding.UTF8);
-        xml.Serialize(XmlWriter, obj);
-        stream = (MemoryStream)XmlWriter.BaseStream;
+        System.Xml.XmlTextWriter xmlWriter = new System.Xml.XmlTextWriter(stream, Encoding.UTF8);
+        xml.Serialize(xmlWriter, obj);
         return stream.ToArray();
     }
     public static object deserializeObject(Type type, byte[] data)
     {
         XmlSerializer xml = new XmlSerializer(type);
         MemoryStream stream = new MemoryStream(data);
-        System.Xml.XmlTextWriter XmlWriter = new System.Xml.XmlTextWriter(stream, Encoding.UTF8);
-        // Reads from the stream directly; the writer created on the line above is never used.
         return xml.Deserialize(stream);
     }
 }

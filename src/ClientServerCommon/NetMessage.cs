@@ -101,8 +101,7 @@ namespace ClientServerCommon
                     m_probuffObject = probuffDeserializer.deserialize(MessageContentBuff);
                     if (LogUtilServer.LogLevelSetting == LogLevel.Debug)
                     {
-                        string s = "NetMessage Deserialize. " + ToStringDetail();
-                        LogUtilServer.All.Debug(s);
+                        LogUtilServer.All.Debug("NetMessage Deserialize. " + ToStringDetail());
                     }
                 }
 

@@ -15,9 +15,7 @@ namespace ClientServerCommon
             MemoryStream memoryStream = new MemoryStream(bytes);
             memoryStream.Position = 0;
 
-            T t = ProtoBuf.Serializer.Deserialize<T>(memoryStream);
-
-            return t;
+            return ProtoBuf.Serializer.Deserialize<T>(memoryStream);
         }
     }
 }

@@ -213,8 +213,7 @@ namespace ClientServerCommon {
           tempClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         }
 
-        string str = "Socket Connect IP[" + ipAddress.ToString() + "] PORT[" + port.ToString() + "] AddressFamily[" + ipAddress.AddressFamily.ToString() + "]";
-        LogUtilServer.All.Info(str);
+        LogUtilServer.All.Info("Socket Connect IP[" + ipAddress.ToString() + "] PORT[" + port.ToString() + "] AddressFamily[" + ipAddress.AddressFamily.ToString() + "]");
         socketInfo = this.OnConnectSocket(
           tempClient,
           netContext,

@@ -571,9 +571,7 @@ namespace ServerCommon
         /// </summary>
         public NetMessageCommon.MessageType GetMessageType(object msg)
         {
-            NetMessageCommon.MessageType type = this.SocketInfo.MessageRegisterSender.getMessageType(msg);
-
-            return type;
+            return this.SocketInfo.MessageRegisterSender.getMessageType(msg);
         }
 
 

@@ -589,8 +589,7 @@ namespace ServerCommon
                 netMessage.SetLoadTestSocketRecvTime(recvTime);
                 if (LogUtilServer.LogLevelSetting == NetMessageCommon.LogLevel.Trace || LogUtilServer.LogLevelSetting == NetMessageCommon.LogLevel.Debug)
                 {
-                    string s = "RECV MSG. " + socketInfo.DetailFlag + " " + netMessage.ToString();
-                    LogUtilServer.All.Debug(s);
+                    LogUtilServer.All.Debug("RECV MSG. " + socketInfo.DetailFlag + " " + netMessage.ToString());
                 }
 
                 if (netMessage.MessageId == NetMessageCommon.MessageType.NET_HEART_BEAT)

@@ -67,7 +67,6 @@ namespace ServerCommon
                 {
                     return;
                 }
-                Socket socket = socketInfo.socket;
                 if (socketInfo.SocketInfoStatus == SocketInfoStatus.Failed || socketInfo.isOverCloseDelayTime() || (socketInfo.SendMessageQ.Count == 0 && (socketInfo.NetContext == null || (socketInfo.NetContext != null && socketInfo.NetContext.WaitSendMessage.Count == 0))))
                 {
                     socketInfo.close();

@@ -53,8 +53,6 @@ namespace ServerCommon
 
         public void Process( SocketInfo socketInfo)
         {
-                Socket socket = socketInfo.socket;
-
                 NetContext netContext = socketInfo.NetContext;
 
                 //1.2 把应用层的消息对象，转换为系统消息对象
@@ -155,8 +153,7 @@ namespace ServerCommon
                         }
                         else
                         {
-                            List<NetMessage> list = socketInfo.SendMessageQ.DequeueList();
-                            sendingNetMessageList.AddRange(list);
+                            sendingNetMessageList.AddRange(socketInfo.SendMessageQ.DequeueList());
                         }
                     }
                     else
@@ -192,8 +189,7 @@ namespace ServerCommon
             //2.1 把发送消息编码为字节流
             DateTime timeOfStart = TimeUtil.NowDateTime();
 
-            Socket socket = null;
-            socket = socketInfo.socket;
+            Socket socket = socketInfo.socket;
 
             MemoryStream buffToWrite = NetTools.encodeNetMessage2StreamSendPackage(netMessageList, messageRegister.ProbuffRegister);
 
@@ -206,7 +202,6 @@ namespace ServerCommon
                 m_hitCount = 0;
             }
 
-            int countOfLeft = (int)buffToWrite.Length;
             int sendTimesLeft = (int)((float)(buffToWrite.Length) / (float)SocketParam.SEND_SAFE_VALUE) + 1;
             int pointer = 0;
 
@@ -255,8 +250,7 @@ namespace ServerCommon
 
                 if (LogUtilServer.LogLevelSetting == LogLevel.DeepDebug)
                 {
-                    string strg = "SEND MSG. " + socketInfo.DetailFlag + netMessage.ToStringDetail();
-                    LogUtilServer.All.DeepDebug(strg);
+                    LogUtilServer.All.DeepDebug("SEND MSG. " + socketInfo.DetailFlag + netMessage.ToStringDetail());
                 }
                 else if (LogUtilServer.LogLevelSetting == LogLevel.Debug)
                 {
