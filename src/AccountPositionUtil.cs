@@ -107,7 +107,7 @@ public class AccountPositionUtil
         }
         // A position with all three indices at -1 is treated as unused even if its flag is set.
         // This is the state UnUse leaves behind.
-        if (pos.roomServerId == -1 && pos.tableIndex == -1 && pos.seatIndex == -1)
+        if (pos.roomServerId == ConstantUtil.IntInvalid && pos.tableIndex == ConstantUtil.IntInvalid && pos.seatIndex == ConstantUtil.IntInvalid)
         {
             return false;
         }
@@ -121,7 +121,7 @@ public class AccountPositionUtil
         }
         // A position can be in use while pointing only at a server. It must have both a table and
         // a seat to count as a seat.
-        if (pos.tableIndex == -1 || pos.seatIndex == -1)
+        if (pos.tableIndex == ConstantUtil.IntInvalid || pos.seatIndex == ConstantUtil.IntInvalid)
         {
             return false;
         }
@@ -167,9 +167,9 @@ public class AccountPositionUtil
     public static void UnUse(AccountPosition pos)
     {
         pos.inUse = false;
-        pos.roomServerId = -1;
-        pos.tableIndex = -1;
-        pos.seatIndex = -1;
+        pos.roomServerId = ConstantUtil.IntInvalid;
+        pos.tableIndex = ConstantUtil.IntInvalid;
+        pos.seatIndex = ConstantUtil.IntInvalid;
         pos.targetGameGuid = null;
     }
 }

@@ -258,7 +258,7 @@ namespace ClientServerCommon
         {
             List<NetMessage> allNetMessage = new List<NetMessage>();
 
-            memoryStream.Position = 4;
+            memoryStream.Position = bufferHeadSize;
 
             long totalLoadTestLength = 0;
 
