@@ -4,7 +4,6 @@ using NetMessageCommon;
 
 using System;
 using System.Collections.Generic;
-using System.Net.Sockets;
 
 namespace ServerCommon
 {
