@@ -82,6 +82,37 @@ public class NetworkTests
         }
     }
 
+    private static void Send(TcpClient peer, NetMessage msg)
+    {
+        byte[] bytes = NetTools.encodeNetMessage2StreamSendPackage(new System.Collections.Generic.List<NetMessage>() { msg }, Loopback.NewRegister().ProbuffRegister).ToArray();
+        peer.GetStream().Write(bytes, 0, bytes.Length);
+    }
+
+    [Fact]
+    public void InAsyncEventModeWhatAPeerSendsJustBeforeItClosesIsReadBeforeTheLinkIsReleased()
+    {
+        Loopback.InMode(SocketModuleType.AsyncEvent, () =>
+        {
+            using (Loopback loopback = new Loopback())
+            {
+                // Each round a bound peer sends its serial sync and closes at once, so the bytes
+                // and the close reach the server together.
+                for (int round = 1; round <= 5; round++)
+                {
+                    using (TcpClient peer = new TcpClient("127.0.0.1", loopback.Port))
+                    {
+                        Send(peer, new NetMessage(MessageType.REGISTER_PROXY_SERVER_CLIENT, new RegisterProxyServerClient() { serverId = 1 }, 1));
+                        Assert.True(loopback.Pump(() => loopback.ServerBinds.Count == round));
+                        Send(peer, new NetMessage(MessageType.SYNC_LAST_SEND_SERIAL_NUMBER, new SyncLastSendSerialNumber() { sendNetContextGuid = "peer " + round }, 0));
+                        peer.Client.Shutdown(SocketShutdown.Send);
+                        Assert.True(loopback.Pump(() => loopback.Server.SocketInfoManager.ClientSocketList.Count == 0));
+                    }
+                    Assert.Equal("peer " + round, loopback.ServerContext.NetContextGuidOfLastReceiveSerailNumber);
+                }
+            }
+        });
+    }
+
     [Fact]
     public void ServerFailsAndReleasesAConnectionThatSendsNoHeartbeat()
     {

@@ -66,6 +66,14 @@ namespace ServerCommon
                 {
                     return;
                 }
+                // A server connection that CloseClientSocket has failed (its token's socket is gone)
+                // waits while the token still holds bytes, so the receiver's next pass reads what
+                // the peer sent before it closed.
+                IOCP.Server.AsyncUserToken userToken = socketInfo.AsyncUserTokenRef;
+                if (socketInfo.SocketInfoStatus == SocketInfoStatus.Failed && socketInfo.socketInfoType == SocketInfoType.Server && userToken != null && userToken.ConnectSocket == null && userToken.ReceiveBuffer.GetDataCount() > 0)
+                {
+                    return;
+                }
                 if (socketInfo.SocketInfoStatus == SocketInfoStatus.Failed || socketInfo.isOverCloseDelayTime() || (socketInfo.SendMessageQ.Count == 0 && (socketInfo.NetContext == null || (socketInfo.NetContext != null && socketInfo.NetContext.WaitSendMessage.Count == 0))))
                 {
                     socketInfo.close();
